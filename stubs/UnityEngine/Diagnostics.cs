@@ -9,7 +9,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) { Application.Report(message, LogType.Log); }
-        public static void LogWarning(object message) { Application.Report(message, LogType.Warning); }
         public static void LogError(object message) { Application.Report(message, LogType.Error); }
         public static void LogException(Exception exception) { Application.Report(exception, LogType.Exception); }
     }
@@ -42,6 +41,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
 }

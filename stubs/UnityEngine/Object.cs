@@ -61,7 +61,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return (Transform)components[0]; } }
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return active; } }
         public bool activeInHierarchy { get { return active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
         internal bool inPrefab { get { return prefab || (transform.parent != null && transform.parent.gameObject.inPrefab); } }
@@ -89,17 +88,7 @@ namespace UnityEngine
             return null;
         }
         public T[] GetComponents<T>() { var list = new List<T>(); Collect(list, true, true); return list.ToArray(); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) { var all = GetComponentsInChildren<T>(includeInactive); return all.Length > 0 ? all[0] : default; }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var list = new List<T>(); Collect(list, includeInactive, false); return list.ToArray(); }
-        public T GetComponentInParent<T>()
-        {
-            for (var node = transform; node != null; node = node.parent)
-            {
-                var found = node.gameObject.GetComponent<T>();
-                if (found != null) return found;
-            }
-            return default;
-        }
 
         private void Collect<T>(List<T> into, bool includeInactive, bool selfOnly)
         {
@@ -117,11 +106,8 @@ namespace UnityEngine
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
-        public T GetComponentInParent<T>() { return gameObject.GetComponentInParent<T>(); }
     }
 
     public class Transform : Component
@@ -131,9 +117,7 @@ namespace UnityEngine
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;
 
-        public Transform parent { get { return parentNode; } set { SetParent(value); } }
-        public int childCount { get { return children.Count; } }
-        public Transform GetChild(int index) { return children[index]; }
+        public Transform parent { get { return parentNode; } }
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
@@ -167,7 +151,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) { return Engine.Start(this, routine); }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { Engine.StopAll(this); }
     }
 
     public class YieldInstruction { }

@@ -170,7 +170,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) { values[name] = value; }
         public Vector4 GetVector(string name) { return Get<Vector4>(name); }
         public float GetFloat(string name) { return Get<float>(name); }
-        public void SetFloat(string name, float value) { values[name] = value; }
         public Texture GetTexture(string name) { return Get<Texture>(name); }
         public void SetTexture(string name, Texture value) { values[name] = value; }
         private T Get<T>(string name) { return values.TryGetValue(name, out var value) ? (T)value : default; }
