@@ -99,6 +99,11 @@ namespace UnityEngine
             return routine;
         }
 
+        internal static void StopAll(MonoBehaviour owner)
+        {
+            foreach (var routine in routines) if (ReferenceEquals(routine.owner, owner)) routine.done = true;
+        }
+
         private static void Step(Coroutine routine)
         {
             routine.waitingFor = null;

@@ -88,7 +88,17 @@ namespace UnityEngine
             return null;
         }
         public T[] GetComponents<T>() { var list = new List<T>(); Collect(list, true, true); return list.ToArray(); }
+        public T GetComponentInChildren<T>(bool includeInactive = false) { var all = GetComponentsInChildren<T>(includeInactive); return all.Length > 0 ? all[0] : default; }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var list = new List<T>(); Collect(list, includeInactive, false); return list.ToArray(); }
+        public T GetComponentInParent<T>()
+        {
+            for (var node = transform; node != null; node = node.parent)
+            {
+                var found = node.gameObject.GetComponent<T>();
+                if (found != null) return found;
+            }
+            return default;
+        }
 
         private void Collect<T>(List<T> into, bool includeInactive, bool selfOnly)
         {
@@ -107,7 +117,9 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
+        public T GetComponentInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
+        public T GetComponentInParent<T>() { return gameObject.GetComponentInParent<T>(); }
     }
 
     public class Transform : Component
@@ -151,6 +163,7 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) { return Engine.Start(this, routine); }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
+        public void StopAllCoroutines() { Engine.StopAll(this); }
     }
 
     public class YieldInstruction { }
