@@ -157,16 +157,18 @@ namespace UnityEngine
         // Instantiate: copies the hierarchy, creates each component anew and copies its serialized fields (public or
         // [SerializeField]), deep-copying arrays, lists and [Serializable] classes, and pointing references to objects
         // inside the copied hierarchy at their copies. The copy is named "(Clone)" and awakes when active.
-        internal static Object Clone(Object original, Transform parent)
+        internal static Object Clone(Object original, Transform parent, Vector3? position = null, Quaternion? rotation = null)
         {
             if (original is Component component)
             {
-                var owner = (GameObject)Clone(component.gameObject, parent);
+                var owner = (GameObject)Clone(component.gameObject, parent, position, rotation);
                 return owner.components[component.gameObject.components.IndexOf(component)];
             }
             var map = new Dictionary<Object, Object>();
             var copy = CopyTree((GameObject)original, map);
             copy.name = original.name + "(Clone)";
+            copy.transform.position = position ?? copy.transform.position;
+            copy.transform.rotation = rotation ?? copy.transform.rotation;
             foreach (var pair in map)
                 if (pair.Key is Component source && !(source is Transform)) CopyFields(source, pair.Value, map);
             if (parent != null) { copy.transform.parentNode = parent; parent.children.Add(copy.transform); }

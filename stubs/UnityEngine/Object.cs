@@ -32,10 +32,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Engine.Clone(original, parent); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var copy = (T)Engine.Clone(original, null);
-            var transform = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            if (transform != null) { transform.position = position; transform.rotation = rotation; }
-            return copy;
+            return (T)Engine.Clone(original, null, position, rotation);
         }
     }
 

@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Gradient = UnityEngine.ParticleSystem.MinMaxGradient;
+using MinMax = UnityEngine.ParticleSystem.MinMaxGradient;
 
 namespace AltStonePortal.Tests
 {
@@ -113,17 +113,17 @@ namespace AltStonePortal.Tests
             var prefabs = World.Prefabs();
             var effect = prefabs.Find(p => p.name == "fx_portal_stone_connected");
             var plain = effect.GetComponent<ParticleSystem>();
-            plain.startColor = new Gradient(new Color(0.5f, 0.2f, 0.1f, 0.7f), new Color(0.1f, 0.4f, 0.2f, 1f));
+            plain.startColor = new MinMax(new Color(0.5f, 0.2f, 0.1f, 0.7f), new Color(0.1f, 0.4f, 0.2f, 1f));
             plain.particles = new[] { new ParticleSystem.Particle { startColor = new Color(0.8f, 0.8f, 0.2f, 0.5f) } };
             plain.trailsEnabled = true;
-            var trail = new UnityEngine.Gradient();
+            var trail = new Gradient();
             trail.SetKeys(new[] { new GradientColorKey(new Color(0.3f, 0.1f, 0.1f), 0f) }, new[] { new GradientAlphaKey(0.4f, 0f) });
-            plain.trailColorOverTrail = new Gradient(trail);
+            plain.trailColorOverTrail = new MinMax(trail);
             var custom = World.Child(effect, "glow").AddComponent<ParticleSystem>();
             custom.customDataEnabled = true;
             custom.custom2Mode = ParticleSystemCustomDataMode.Color;
-            custom.custom2Color = new Gradient(new Color(0.6f, 0.6f, 0.6f, 1f));
-            custom.startColor = new Gradient(new Color(0.5f, 0.5f, 0.5f, 1f));
+            custom.custom2Color = new MinMax(new Color(0.6f, 0.6f, 0.6f, 1f));
+            custom.startColor = new MinMax(new Color(0.5f, 0.5f, 0.5f, 1f));
             custom.particles = new[] { new ParticleSystem.Particle { startColor = new Color(0.5f, 0.5f, 0.5f, 1f) } };
             var suck = World.Child(effect, "Black_suck").AddComponent<ParticleSystem>();
             World.Start(prefabs, dedicated: true);
