@@ -1,8 +1,11 @@
 // The game's part: a world in the stand-in game. Prefabs stay out of play, as the game loads them; the network singleton, the item database and the prefab registry wake up with them, as the game's
 // scene does. Art that the game would ship is a blank placeholder.
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.Rendering;
+using UnityEngine.UI;
 
 public static class World
 {
@@ -74,6 +77,58 @@ public static class World
         effect.AddComponent<Light>();
         effect.AddComponent<ParticleSystem>();
         return effect;
+    }
+
+    /// <summary>A UI object under parent, stretched over it less the insets, or anchored at its top when height is given.</summary>
+    public static RectTransform Panel(string name, Transform parent, float inset = 0f, float height = -1f)
+    {
+        var rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+        rect.SetParent(parent, false);
+        rect.anchorMin = new Vector2(0f, height < 0f ? 0f : 1f);
+        rect.anchorMax = Vector2.one;
+        rect.pivot = new Vector2(0.5f, height < 0f ? 0.5f : 1f);
+        rect.offsetMin = new Vector2(inset, height < 0f ? inset : -height);
+        rect.offsetMax = new Vector2(-inset, height < 0f ? -inset : 0f);
+        return rect;
+    }
+
+    /// <summary>The player's inventory screen with its crafting list: a ScrollRect of 360 units whose content holds
+    /// one recipe element a row, 32 units apart, and the event system that selects its fields.</summary>
+    public static InventoryGui Inventory()
+    {
+        new GameObject("EventSystem").AddComponent<EventSystem>();
+        var screen = new GameObject("InventoryGui", typeof(RectTransform));
+        screen.SetActive(false);
+        ((RectTransform)screen.transform).sizeDelta = new Vector2(1920f, 1080f);
+        var gui = screen.AddComponent<InventoryGui>();
+        var list = Panel("RecipeList", screen.transform, 360f);
+        var scroll = list.gameObject.AddComponent<ScrollRect>();
+        scroll.viewport = Panel("Viewport", list);
+        scroll.viewport.gameObject.AddComponent<Mask>();
+        scroll.content = gui.m_recipeListRoot = Panel("Content", scroll.viewport, 0f, 0f);
+        gui.m_recipeListScroll = Panel("Scrollbar", list).gameObject.AddComponent<Scrollbar>();
+        gui.m_recipeEnsureVisible = list.gameObject.AddComponent<ScrollRectEnsureVisible>();
+        gui.m_recipeName = Panel("RecipeName", screen.transform).gameObject.AddComponent<TextMeshProUGUI>();
+        gui.m_recipeName.font = new TMP_FontAsset { name = "Font" };
+        var element = Panel("RecipeElement", null, 0f, gui.m_recipeListSpace);
+        Engine.MakePrefab(element.gameObject);
+        element.gameObject.AddComponent<Image>();
+        element.gameObject.AddComponent<Button>();
+        Panel("icon", element).gameObject.AddComponent<Image>();
+        Panel("name", element).gameObject.AddComponent<TextMeshProUGUI>();
+        Panel("QualityLevel", element).gameObject.AddComponent<TextMeshProUGUI>();
+        Panel("Durability", element).gameObject.AddComponent<GuiBar>();
+        Panel("selected", element).gameObject.SetActive(false);
+        gui.m_recipeElementPrefab = element.gameObject;
+        screen.SetActive(true);
+        return gui;
+    }
+
+    /// <summary>The local player, in the scene.</summary>
+    public static Player LocalPlayer()
+    {
+        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+        return Player.m_localPlayer;
     }
 
     /// <summary>Starts the world: a dedicated server is headless; a client has a graphics device.</summary>

@@ -32,13 +32,22 @@ public class ItemDrop : MonoBehaviour
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
+        public int m_quality = 1;
+        public float m_durability = 100f;
 
         [Serializable]
         public class SharedData
         {
             public string m_name = "";
             public StatusEffect m_equipStatusEffect;
+            public Sprite[] m_icons = new Sprite[0];
+            public bool m_useDurability;
+            public float m_maxDurability = 100f;
         }
+
+        public Sprite GetIcon() { return m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null; }
+        public float GetMaxDurability() { return m_shared.m_maxDurability; }
+        public float GetDurabilityPercentage() { return m_durability / GetMaxDurability(); }
     }
 
     public ItemData m_itemData = new ItemData();

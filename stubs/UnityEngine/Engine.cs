@@ -178,9 +178,8 @@ namespace UnityEngine
 
         private static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name) { active = source.activeSelf };
-            copy.transform.position = source.transform.position;
-            copy.transform.rotation = source.transform.rotation;
+            var copy = new GameObject(source.name, source.transform.GetType()) { active = source.activeSelf };
+            CopyFields(source.transform, copy.transform, map);
             map[source] = copy;
             map[source.transform] = copy.transform;
             foreach (var component in source.components)

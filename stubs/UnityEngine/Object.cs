@@ -25,7 +25,8 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public static implicit operator bool(Object o) { return !Dead(o); }
 
-        public static void Destroy(Object obj, float t = 0f) { Engine.Destroy(obj, t); }
+        public static void Destroy(Object obj) { Engine.Destroy(obj, 0f); }
+        public static void Destroy(Object obj, float t) { Engine.Destroy(obj, t); }
         public static void DontDestroyOnLoad(Object target) { (target is Component c ? c.gameObject : target).keepOnLoad = true; }
 
         public static T Instantiate<T>(T original) where T : Object { return (T)Engine.Clone(original, null); }
@@ -50,11 +51,14 @@ namespace UnityEngine
         internal bool active = true;
         internal bool prefab;
 
-        public GameObject(string name = "New Game Object")
+        /// <summary>A new object; a RectTransform among the component types takes the Transform's place.</summary>
+        public GameObject(string name = "New Game Object", params Type[] components)
         {
             this.name = name;
-            components.Add(new Transform { gameObject = this });
+            var rect = Array.Exists(components, type => typeof(RectTransform).IsAssignableFrom(type));
+            this.components.Add(rect ? new RectTransform { gameObject = this } : new Transform { gameObject = this });
             Engine.objects.Add(this);
+            foreach (var type in components) if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
 
         public Transform transform { get { return (Transform)components[0]; } }
@@ -127,6 +131,20 @@ namespace UnityEngine
         public Quaternion rotation = Quaternion.identity;
 
         public Transform parent { get { return parentNode; } }
+
+        /// <summary>Where the object's origin lies in the world: the position itself (a RectTransform places it by its layout).</summary>
+        internal virtual Vector3 Origin() { return position; }
+        public Vector3 TransformPoint(Vector3 point) { return Origin() + point; }
+        public Vector3 InverseTransformPoint(Vector3 point) { return point - Origin(); }
+        public Vector3 TransformVector(Vector3 vector) { return vector; }
+        public Vector3 InverseTransformVector(Vector3 vector) { return vector; }
+
+        public void SetAsLastSibling()
+        {
+            if (parentNode == null) return;
+            parentNode.children.Remove(this);
+            parentNode.children.Add(this);
+        }
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using Tests;
 using Xunit;
 using MinMax = UnityEngine.ParticleSystem.MinMaxGradient;
 

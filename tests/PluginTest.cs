@@ -6,17 +6,19 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace AltStonePortal.Tests
+namespace Tests
 {
-    /// <summary>Loads the plug-in once, as BepInEx does, and gives each test a fresh scene and the log it wrote.</summary>
+    /// <summary>Loads the part's plug-ins once, as BepInEx does (the assembly that the test project's name, less
+    /// ".Tests", names), and gives each test a fresh scene and the log it wrote.</summary>
     public abstract class PluginTest : IDisposable
     {
         protected readonly List<string> Log = new List<string>();
 
         static PluginTest()
         {
-            Loader.Start(Path.Combine(Path.GetTempPath(), "AltStonePortal.Tests-" + Guid.NewGuid().ToString("N")));
-            Loader.LoadPlugins("AltStonePortal");
+            var tests = typeof(PluginTest).Assembly.GetName().Name;
+            Loader.Start(Path.Combine(Path.GetTempPath(), tests + "-" + Guid.NewGuid().ToString("N")));
+            Loader.LoadPlugins(tests.Substring(0, tests.Length - ".Tests".Length));
         }
 
         protected PluginTest()
