@@ -37,17 +37,45 @@ public static class World
         station.AddComponent<Piece>();
         station.AddComponent<CraftingStation>();
         prefabs.Add(station);
-        foreach (var name in new[] { "Stone", "GreydwarfEye", "Wishbone" })
+        foreach (var name in new[] { "Stone", "GreydwarfEye", "Wishbone", "Wood", "Resin", "Coal", "CopperOre", "RawMeat", "Barley" })
         {
             var item = Prefab(name).AddComponent<ItemDrop>();
             item.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            item.m_itemData.m_shared.m_maxStackSize = 50;
             prefabs.Add(item.gameObject);
         }
+        ItemDrop Item(string name) { return prefabs.Find(p => p.name == name).GetComponent<ItemDrop>(); }
+        prefabs.Add(Networked("piece_chest_wood", typeof(Piece), typeof(Container)));
+        prefabs.Add(Networked("guard_stone", typeof(Piece), typeof(PrivateArea)));
+        var wall = Networked("wood_wall", typeof(Piece));
+        wall.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = Item("Wood"), m_amount = 10 } };
+        prefabs.Add(wall);
+        var fire = Networked("fire_pit", typeof(Fireplace)).GetComponent<Fireplace>();
+        fire.m_fuelItem = Item("Wood");
+        var smelter = Networked("smelter", typeof(Smelter)).GetComponent<Smelter>();
+        smelter.m_fuelItem = Item("Coal");
+        smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = Item("CopperOre") });
+        var cooking = Networked("piece_cookingstation", typeof(CookingStation)).GetComponent<CookingStation>();
+        cooking.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item("RawMeat") });
+        var fermenter = Networked("fermenter", typeof(Fermenter)).GetComponent<Fermenter>();
+        fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = Item("Barley") });
+        var shield = Networked("piece_shieldgenerator", typeof(ShieldGenerator)).GetComponent<ShieldGenerator>();
+        shield.m_fuelItems.Add(Item("Resin"));
+        prefabs.AddRange(new[] { fire.gameObject, smelter.gameObject, cooking.gameObject, fermenter.gameObject, shield.gameObject });
         var finder = ScriptableObject.CreateInstance<StatusEffect>();
         finder.name = "Wishbone";
         finder.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ping } };
         prefabs.Find(p => p.name == "Wishbone").GetComponent<ItemDrop>().m_itemData.m_shared.m_equipStatusEffect = finder;
         return prefabs;
+    }
+
+    /// <summary>A prefab with a network view and the components, in that order.</summary>
+    public static GameObject Networked(string name, params System.Type[] components)
+    {
+        var prefab = Prefab(name);
+        prefab.AddComponent<ZNetView>();
+        foreach (var type in components) prefab.AddComponent(type);
+        return prefab;
     }
 
     /// <summary>A portal piece whose model has an emissive material, with a blank emission texture.</summary>
@@ -120,15 +148,51 @@ public static class World
         Panel("Durability", element).gameObject.AddComponent<GuiBar>();
         Panel("selected", element).gameObject.SetActive(false);
         gui.m_recipeElementPrefab = element.gameObject;
+        gui.m_recipeRequirementList = new GameObject[4];
+        for (int i = 0; i < 4; i++)
+        {
+            gui.m_recipeRequirementList[i] = Panel("res" + i, screen.transform).gameObject;
+            Panel("res_amount", gui.m_recipeRequirementList[i].transform).gameObject.AddComponent<TextMeshProUGUI>();
+        }
+        gui.m_playerGrid = Panel("PlayerGrid", screen.transform).gameObject.AddComponent<InventoryGrid>();
+        gui.m_takeAllButton = Button("TakeAll", screen.transform, 860f, "Take all");
+        gui.m_stackAllButton = Button("StackAll", screen.transform, 740f, "Stack all");
         screen.SetActive(true);
         return gui;
     }
 
-    /// <summary>The local player, in the scene.</summary>
-    public static Player LocalPlayer()
+    /// <summary>A 100 by 40 button at the left of the screen's bottom edge, with its label, gamepad hint and tooltip.</summary>
+    public static Button Button(string name, Transform screen, float left, string label)
     {
-        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+        var rect = Panel(name, screen);
+        rect.anchorMin = rect.anchorMax = Vector2.zero;
+        rect.sizeDelta = new Vector2(100f, 40f);
+        rect.anchoredPosition = new Vector2(left, 60f);
+        var button = rect.gameObject.AddComponent<Button>();
+        Panel("Text", rect).gameObject.AddComponent<TextMeshProUGUI>().text = label;
+        Panel("gamepad_hint", rect).gameObject.AddComponent<UIGamePad>();
+        rect.gameObject.AddComponent<UITooltip>();
+        return button;
+    }
+
+    /// <summary>The local player, in the scene at the position, with its network view.</summary>
+    public static Player LocalPlayer(Vector3 position = default, long playerID = 1001L)
+    {
+        var body = new GameObject("Player");
+        body.SetActive(false);
+        body.transform.position = position;
+        body.AddComponent<ZNetView>();
+        Player.m_localPlayer = body.AddComponent<Player>();
+        Player.m_localPlayer.m_playerID = playerID;
+        Player.m_localPlayer.m_playerName = "Player" + playerID;
+        body.SetActive(true);
         return Player.m_localPlayer;
+    }
+
+    /// <summary>A copy of the named prefab in play at the position.</summary>
+    public static T Spawn<T>(string prefab, Vector3 position) where T : Component
+    {
+        return UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity).GetComponent<T>();
     }
 
     /// <summary>Starts the world: a dedicated server is headless; a client has a graphics device.</summary>
@@ -146,6 +210,9 @@ public static class World
         var scene = root.AddComponent<ZNetScene>();
         scene.m_prefabs = prefabs;
         root.SetActive(true);
+        new GameObject("_GameMain").AddComponent<Game>();
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        new GameObject("Chat").AddComponent<Chat>();
         return scene;
     }
 }

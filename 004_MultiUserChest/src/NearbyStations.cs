@@ -9,7 +9,6 @@
  */
 using BepInEx;
 using HarmonyLib;
-using Jotunn.Utils;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

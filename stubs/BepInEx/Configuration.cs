@@ -172,8 +172,12 @@ namespace BepInEx.Configuration
         private static void Assign(ConfigEntryBase entry, string text)
         {
             var type = entry.DefaultValue.GetType();
-            try { entry.BoxedValue = type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture); }
-            catch (FormatException) { }
+            try
+            {
+                entry.BoxedValue = type.IsEnum ? Enum.Parse(type, text, true)
+                    : type == typeof(KeyboardShortcut) ? KeyboardShortcut.Deserialize(text) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+            }
+            catch (Exception error) when (error is FormatException || error is ArgumentException) { }
         }
 
         internal static string Write(object value)

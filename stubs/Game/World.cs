@@ -9,9 +9,31 @@ public class ZNet : MonoBehaviour
     /// <summary>True for a dedicated server; the world sets it.</summary>
     public static bool m_isDedicated;
 
-    private void Awake() { instance = this; }
+    /// <summary>True for a server (dedicated or hosting); the world sets it.</summary>
+    public static bool m_isServer = true;
+    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+
+    private void Awake()
+    {
+        instance = this;
+        new ZDOMan();
+        new ZRoutedRpc();
+    }
+
     private void OnDestroy() { if (instance == this) instance = null; }
     public bool IsDedicated() { return m_isDedicated; }
+    public bool IsServer() { return m_isServer; }
+    public static long GetUID() { return ZDOMan.GetSessionID(); }
+    public List<ZNetPeer> GetPeers() { return m_peers; }
+    public ZNetPeer GetPeer(long uid) { return m_peers.Find(peer => peer.m_uid == uid); }
+    public ZNetPeer GetServerPeer() { return m_peers.Find(peer => peer.m_server); }
+
+    /// <summary>The stand-in's own: takes a connected peer, as the game does when a connection is made.</summary>
+    public void Connect(ZNetPeer peer)
+    {
+        m_peers.Add(peer);
+        ZRoutedRpc.instance.AddPeer(peer);
+    }
 }
 
 public class ZNetScene : MonoBehaviour
@@ -29,6 +51,15 @@ public class ZNetScene : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public GameObject GetPrefab(string name) { return m_namedPrefabs.TryGetValue(name, out var prefab) ? prefab : null; }
+    public GameObject GetPrefab(int hash) { return m_prefabs.Find(prefab => prefab.name.GetStableHashCode() == hash); }
+
+    /// <summary>The object in play for each ZDO.</summary>
+    public readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+    public GameObject FindInstance(ZDOID id)
+    {
+        var zdo = ZDOMan.instance.GetZDO(id);
+        return zdo != null && m_instances.TryGetValue(zdo, out var view) && view ? view.gameObject : null;
+    }
 }
 
 public class ObjectDB : MonoBehaviour
@@ -37,28 +68,50 @@ public class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
 
-    private void Awake() { instance = this; }
+    private void Awake()
+    {
+        instance = this;
+        foreach (var item in m_items) item.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = item;
+    }
+
     private void OnDestroy() { if (instance == this) instance = null; }
     public GameObject GetItemPrefab(string name) { return m_items.Find(item => item.name == name); }
 }
 
-public class Player : MonoBehaviour
+/// <summary>The game session: the world level of its items, and Start once the scene runs.</summary>
+public class Game : MonoBehaviour
 {
-    public static Player m_localPlayer;
-    /// <summary>The controls last set, as the player's movement and attacks read them.</summary>
-    public Vector3 m_moveDir;
-    public bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_block, m_blockHold, m_jump, m_crouch, m_run, m_dodge;
-    private bool m_autoRun;
+    public static Game instance;
+    public static int m_worldLevel;
 
-    /// <summary>Whether the player reads input now; the game says no while a menu or the chat has it.</summary>
-    private bool TakeInput() { return true; }
+    private void Awake() { instance = this; }
+    private void Start() { }
+    private void OnDestroy() { if (instance == this) instance = null; }
+}
 
-    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block,
-        bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
-    {
-        m_moveDir = movedir; m_attack = attack; m_attackHold = attackHold; m_secondaryAttack = secondaryAttack;
-        m_secondaryAttackHold = secondaryAttackHold; m_block = block; m_blockHold = blockHold; m_jump = jump; m_crouch = crouch;
-        m_run = run; m_dodge = dodge;
-        if (autoRun) m_autoRun = !m_autoRun;
-    }
+public enum GlobalKeys { NoCraftCost, NoBuildCost }
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    public readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>();
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public bool GetGlobalKey(GlobalKeys key) { return m_globalKeys.Contains(key); }
+}
+
+/// <summary>The screens that take the keyboard; a run opens them by setting m_visible.</summary>
+public class Console : MonoBehaviour { public static bool m_visible; public static bool IsVisible() { return m_visible; } }
+public class Menu : MonoBehaviour { public static bool m_visible; public static bool IsVisible() { return m_visible; } }
+public class TextInput : MonoBehaviour { public static bool m_visible; public static bool IsVisible() { return m_visible; } }
+
+public class Chat : MonoBehaviour
+{
+    public static Chat instance;
+    public bool m_focused;
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public bool HasFocus() { return m_focused; }
 }

@@ -127,13 +127,18 @@ namespace UnityEngine
     {
         internal readonly List<Transform> children = new List<Transform>();
         internal Transform parentNode;
-        public Vector3 position;
+        [SerializeField] private Vector3 place;
         public Quaternion rotation = Quaternion.identity;
+        public Vector3 localScale = Vector3.one;
+
+        /// <summary>Where the object's origin lies in the world.</summary>
+        public Vector3 position { get { return Origin(); } set { Place(value); } }
 
         public Transform parent { get { return parentNode; } }
 
-        /// <summary>Where the object's origin lies in the world: the position itself (a RectTransform places it by its layout).</summary>
-        internal virtual Vector3 Origin() { return position; }
+        /// <summary>The world position as set (a RectTransform places its origin by its layout).</summary>
+        internal virtual Vector3 Origin() { return place; }
+        internal virtual void Place(Vector3 value) { place = value; }
         public Vector3 TransformPoint(Vector3 point) { return Origin() + point; }
         public Vector3 InverseTransformPoint(Vector3 point) { return point - Origin(); }
         public Vector3 TransformVector(Vector3 vector) { return vector; }

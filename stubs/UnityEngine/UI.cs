@@ -37,9 +37,15 @@ namespace UnityEngine
         private Rect ParentRect() { return parent is RectTransform owner ? owner.rect : new Rect(); }
 
         /// <summary>The pivot in the parent's space: the anchors' reference point in the parent's rect plus anchoredPosition.</summary>
+        internal override void Place(Vector3 value)
+        {
+            if (parent is RectTransform) anchoredPosition = anchoredPosition + (Vector2)(value - Origin());
+            else base.Place(value);
+        }
+
         internal override Vector3 Origin()
         {
-            if (!(parent is RectTransform owner)) return position;
+            if (!(parent is RectTransform owner)) return base.Origin();
             var area = owner.rect;
             var anchor = anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot);
             return owner.Origin() + (Vector3)(area.min + Vector2.Scale(area.size, anchor) + anchoredPosition);
@@ -99,6 +105,7 @@ namespace UnityEngine.UI
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
         public Transition transition = Transition.ColorTint;
+        public bool interactable = true;
         public Navigation navigation;
         public Graphic targetGraphic;
     }
@@ -115,6 +122,8 @@ namespace UnityEngine.UI
             if (eventData.button == PointerEventData.InputButton.Left && IsActive()) onClick.Invoke();
         }
     }
+
+    public class InputField : Selectable { }
 
     public class Scrollbar : Selectable
     {

@@ -9,6 +9,10 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
         public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
+        public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
+        public float sqrMagnitude { get { return x * x + y * y + z * z; } }
+        public float magnitude { get { return MathF.Sqrt(sqrMagnitude); } }
+        public static float Distance(Vector3 a, Vector3 b) { return (a - b).magnitude; }
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
@@ -38,6 +42,14 @@ namespace UnityEngine
     {
         public float x, y, z, w;
         public static Quaternion identity { get { return new Quaternion { w = 1f }; } }
+        public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+
+        /// <summary>The angle in degrees between two rotations.</summary>
+        public static float Angle(Quaternion a, Quaternion b)
+        {
+            float dot = Math.Min(Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 1f);
+            return dot > 0.999999f ? 0f : MathF.Acos(dot) * 2f * 57.29578f;
+        }
     }
 
     public struct Rect
@@ -65,6 +77,11 @@ namespace UnityEngine
     {
         public static float Max(float a, float b) { return Math.Max(a, b); }
         public static float Abs(float value) { return Math.Abs(value); }
+        public static int Min(int a, int b) { return Math.Min(a, b); }
+        public static float Min(float a, float b) { return Math.Min(a, b); }
+        public static int Max(int a, int b) { return Math.Max(a, b); }
+        public static float Clamp(float value, float min, float max) { return Math.Clamp(value, min, max); }
+        public static int CeilToInt(float value) { return (int)Math.Ceiling(value); }
         public static float Sign(float value) { return value >= 0f ? 1f : -1f; }
         public static float Clamp01(float value) { return Math.Clamp(value, 0f, 1f); }
         public static float LinearToGammaSpace(float value)

@@ -1,0 +1,143 @@
+// Stand-in for the game's characters and the local player, with the members the plug-ins use: the inventory, custom
+// data, controls, crafting and build requirements, and placing a piece where the placement ghost stands.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Character : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public bool m_dead;
+
+    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public bool IsDead() { return m_dead; }
+}
+
+public class Humanoid : Character
+{
+    protected Inventory m_inventory;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        m_inventory = new Inventory("Inventory", null, 8, 4);
+    }
+
+    public Inventory GetInventory() { return m_inventory; }
+}
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    public long m_playerID;
+    public string m_playerName = "";
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public float m_maxInteractDistance = 5f;
+    public bool m_teleporting, m_noPlacementCost, m_noCostCheat;
+    public CraftingStation m_currentStation;
+    /// <summary>The piece chosen for building (none outside build mode) and its ghost where it would stand.</summary>
+    public Piece m_selectedPiece;
+    public GameObject m_placementGhost;
+    public PlacementStatus m_placementStatus;
+    public float m_placePressedTime = -1000f;
+    /// <summary>The controls last set, as the player's movement and attacks read them.</summary>
+    public Vector3 m_moveDir;
+    public bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_block, m_blockHold, m_jump, m_crouch, m_run, m_dodge;
+    private bool m_autoRun;
+
+    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum PlacementStatus { Valid, Invalid, PrivateZone }
+
+    public long GetPlayerID() { return m_playerID; }
+    public string GetPlayerName() { return m_playerName; }
+    public bool IsTeleporting() { return m_teleporting; }
+    public bool NoCostCheat() { return m_noCostCheat; }
+    public CraftingStation GetCurrentCraftingStation() { return m_currentStation; }
+    public Piece GetSelectedPiece() { return m_selectedPiece; }
+    public bool InPlaceMode() { return m_selectedPiece != null; }
+
+    private void Update()
+    {
+        if (this == m_localPlayer) UpdatePlacement(TakeInput(), Time.deltaTime);
+    }
+
+    /// <summary>Whether the player reads input now; the game says no while a menu or the chat has it.</summary>
+    private bool TakeInput() { return true; }
+
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block,
+        bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
+    {
+        m_moveDir = movedir; m_attack = attack; m_attackHold = attackHold; m_secondaryAttack = secondaryAttack;
+        m_secondaryAttackHold = secondaryAttackHold; m_block = block; m_blockHold = blockHold; m_jump = jump; m_crouch = crouch;
+        m_run = run; m_dodge = dodge;
+        if (autoRun) m_autoRun = !m_autoRun;
+    }
+
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
+    {
+        return HaveRequirementItems(recipe, discover, qualityLevel, amount);
+    }
+
+    private bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1)
+    {
+        if (piece.m_requireOnlyOneIngredient) return GetFirstRequiredItem(m_inventory, piece, qualityLevel, out _, out _, amount) != null;
+        foreach (var resource in piece.m_resources)
+            if (resource.m_resItem && m_inventory.CountItems(resource.m_resItem.m_itemData.m_shared.m_name) < resource.GetAmount(qualityLevel) * amount) return false;
+        return true;
+    }
+
+    /// <summary>The first carried ingredient of which there is enough, and how much of it the recipe takes.</summary>
+    public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, out int amount, out int extraAmount, int craftMultiplier = 1)
+    {
+        foreach (var resource in recipe.m_resources)
+        {
+            amount = resource.GetAmount(qualityLevel) * craftMultiplier;
+            extraAmount = 0;
+            if (resource.m_resItem && inventory.CountItems(resource.m_resItem.m_itemData.m_shared.m_name) >= amount)
+                return inventory.GetItem(resource.m_resItem.m_itemData.m_shared.m_name);
+        }
+        amount = extraAmount = 0;
+        return null;
+    }
+
+    public bool HaveRequirements(Piece piece, RequirementMode mode)
+    {
+        foreach (var resource in piece.m_resources)
+            if (resource.m_resItem && m_inventory.CountItems(resource.m_resItem.m_itemData.m_shared.m_name) < resource.GetAmount(0)) return false;
+        return true;
+    }
+
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (var resource in requirements)
+            if (resource.m_resItem) m_inventory.RemoveItem(resource.m_resItem.m_itemData.m_shared.m_name, resource.GetAmount(qualityLevel) * multiplier, itemQuality);
+    }
+
+    /// <summary>A ghost inside a ward the player may not build in is in a private zone; elsewhere it is valid.</summary>
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (!m_placementGhost) return;
+        m_placementStatus = PrivateArea.CheckAccess(m_placementGhost.transform.position, 0f, flashGuardStone) ? PlacementStatus.Valid : PlacementStatus.PrivateZone;
+    }
+
+    /// <summary>The attack button places the selected piece, through TryPlacePiece, in the frame it is pressed.</summary>
+    private void UpdatePlacement(bool takeInput, float dt)
+    {
+        if (!InPlaceMode()) return;
+        if (takeInput && ZInput.GetButtonDown("Attack")) m_placePressedTime = Time.time;
+        if (Time.time - m_placePressedTime > 0.01f) return;
+        m_placePressedTime = -1000f;
+        UpdatePlacementGhost(false);
+        TryPlacePiece(m_selectedPiece);
+    }
+
+    private bool TryPlacePiece(Piece piece)
+    {
+        UpdatePlacementGhost(true);
+        if (m_placementStatus != PlacementStatus.Valid) return false;
+        if (!m_noPlacementCost && !HaveRequirements(piece, RequirementMode.CanBuild)) return false;
+        var placed = Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation).GetComponent<Piece>();
+        if (placed.GetComponent<ZNetView>()) placed.SetCreator(m_playerID);
+        if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0);
+        return true;
+    }
+}
