@@ -31,6 +31,6 @@ namespace Tests
 
         private void Record(BepInEx.Logging.LogLevel level, string source, string text) { Log.Add(level + " " + text); }
 
-        public void Dispose() { BepInEx.Logging.Logger.MessageLogged -= Record; }
+        public virtual void Dispose() { BepInEx.Logging.Logger.MessageLogged -= Record; }
     }
 }
