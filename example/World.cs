@@ -213,6 +213,8 @@ public static class World
         new GameObject("_GameMain").AddComponent<Game>();
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("Chat").AddComponent<Chat>();
+        new WorldGenerator();
+        new GameObject("_Minimap").AddComponent<Minimap>();
         return scene;
     }
 }

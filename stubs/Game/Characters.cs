@@ -7,9 +7,14 @@ public class Character : MonoBehaviour
 {
     public ZNetView m_nview;
     public bool m_dead;
+    public float m_health = 25f, m_maxHealth = 25f;
 
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool IsDead() { return m_dead; }
+    public float GetHealth() { return m_health; }
+    public float GetMaxHealth() { return m_maxHealth; }
+    public ZDOID GetZDOID() { return m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None; }
+    public Vector3 GetHeadPoint() { return transform.position + Vector3.up * 1.8f; }
 }
 
 public class Humanoid : Character
@@ -28,7 +33,9 @@ public class Humanoid : Character
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+    private static readonly List<Player> s_players = new List<Player>();
     public long m_playerID;
+    public float m_bodyArmor;
     public string m_playerName = "";
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public float m_maxInteractDistance = 5f;
@@ -47,6 +54,16 @@ public class Player : Humanoid
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
     public enum PlacementStatus { Valid, Invalid, PrivateZone }
 
+    protected override void Awake()
+    {
+        base.Awake();
+        s_players.Add(this);
+    }
+
+    private void OnDestroy() { s_players.Remove(this); }
+
+    public static List<Player> GetAllPlayers() { return s_players; }
+    public float GetBodyArmor() { return m_bodyArmor; }
     public long GetPlayerID() { return m_playerID; }
     public string GetPlayerName() { return m_playerName; }
     public bool IsTeleporting() { return m_teleporting; }

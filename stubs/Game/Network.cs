@@ -180,6 +180,17 @@ public class ZDOMan
         return zdo;
     }
 
+    /// <summary>A ZDO with the given id, as one that another peer made arrives.</summary>
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash = 0)
+    {
+        var zdo = new ZDO { m_uid = uid };
+        zdo.SetPosition(position);
+        zdo.SetPrefab(prefabHash);
+        zdo.SetOwner(uid.UserID);
+        objects[uid] = zdo;
+        return zdo;
+    }
+
     public ZDO GetZDO(ZDOID id) { return id.IsNone() ? null : objects.TryGetValue(id, out var zdo) ? zdo : null; }
     public void DestroyZDO(ZDO zdo) { objects.Remove(zdo.m_uid); }
 }
@@ -187,12 +198,15 @@ public class ZDOMan
 /// <summary>Gives its object a ZDO when it wakes (at its position, with its prefab's hash, owned here).</summary>
 public class ZNetView : MonoBehaviour
 {
+    /// <summary>The ZDO that the next view to wake takes, for an object another peer made; null makes a new one.</summary>
+    public static ZDO m_initZDO;
     private ZDO m_zdo;
 
     private void Awake()
     {
         if (ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo = m_initZDO ?? ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_initZDO = null;
         if (ZNetScene.instance) ZNetScene.instance.m_instances[m_zdo] = this;
     }
 
@@ -224,6 +238,7 @@ public class ZRpc
 
     public void Register(string name, Action<ZRpc> f) { handlers[name] = (rpc, package) => f(rpc); }
     public void Register<T>(string name, Action<ZRpc, T> f) { handlers[name] = (rpc, package) => f(rpc, (T)Read(package, typeof(T))); }
+    public void Unregister(string name) { handlers.Remove(name); }
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -245,6 +260,7 @@ public class ZRpc
                 case ZPackage value: package.Write(value); break;
                 case Vector3 value: package.Write(value); break;
                 case ZDOID value: package.Write(value); break;
+                case UserInfo value: package.Write(value.Name); package.Write(value.UserId); break;
                 default: throw new ArgumentException("Cannot send " + parameter?.GetType().Name);
             }
     }
@@ -259,6 +275,7 @@ public class ZRpc
         if (type == typeof(ZPackage)) return package.ReadPackage();
         if (type == typeof(Vector3)) return package.ReadVector3();
         if (type == typeof(ZDOID)) return package.ReadZDOID();
+        if (type == typeof(UserInfo)) return new UserInfo { Name = package.ReadString(), UserId = package.ReadString() };
         throw new ArgumentException("Cannot read " + type.Name);
     }
 }
@@ -266,6 +283,8 @@ public class ZRpc
 public class ZNetPeer
 {
     public ZRpc m_rpc;
+    public ISocket m_socket;
+    public bool m_publicRefPos = true;
     public long m_uid;
     public long m_playerID;
     public string m_playerName = "";
@@ -309,6 +328,12 @@ public class ZRoutedRpc
     public void Register<T>(string name, Action<long, T> f)
     {
         functions[name.GetStableHashCode()] = (sender, package) => f(sender, (T)ZRpc.Read(package, typeof(T)));
+    }
+
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f)
+    {
+        functions[name.GetStableHashCode()] = (sender, package) =>
+            f(sender, (T)ZRpc.Read(package, typeof(T)), (U)ZRpc.Read(package, typeof(U)), (V)ZRpc.Read(package, typeof(V)), (B)ZRpc.Read(package, typeof(B)));
     }
 
     /// <summary>Listens for the routed calls that come in over the peer's connection.</summary>

@@ -20,7 +20,18 @@ public class ZNet : MonoBehaviour
         new ZRoutedRpc();
     }
 
-    private void OnDestroy() { if (instance == this) instance = null; }
+    /// <summary>The world's id; the world sets it.</summary>
+    public static long m_worldUID = 1234L;
+
+    /// <summary>Leaving the scene ends the session, as logging out or stopping the server does.</summary>
+    private void OnDestroy()
+    {
+        Shutdown();
+        if (instance == this) instance = null;
+    }
+
+    public void Shutdown(bool save = true) { }
+    public long GetWorldUID() { return m_worldUID; }
     public bool IsDedicated() { return m_isDedicated; }
     public bool IsServer() { return m_isServer; }
     public static long GetUID() { return ZDOMan.GetSessionID(); }
@@ -95,6 +106,32 @@ public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     public readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>();
+    public float m_waterLevel = 30f;
+    /// <summary>The placed locations (a run adds them) and their map icons by location name.</summary>
+    public readonly List<LocationInstance> m_locationInstances = new List<LocationInstance>();
+    public readonly Dictionary<string, string> m_locationIcons = new Dictionary<string, string>();
+
+    public struct LocationInstance
+    {
+        public string m_name;
+        public Vector3 m_position;
+    }
+
+    public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
+    {
+        closest = default;
+        float best = float.MaxValue;
+        foreach (var location in m_locationInstances)
+            if (location.m_name == name && Vector3.Distance(location.m_position, point) < best) { closest = location; best = Vector3.Distance(location.m_position, point); }
+        return best < float.MaxValue;
+    }
+
+    public void GetLocationIcons(Dictionary<Vector3, string> icons)
+    {
+        icons.Clear();
+        foreach (var location in m_locationInstances)
+            if (m_locationIcons.TryGetValue(location.m_name, out var icon)) icons[location.m_position] = icon;
+    }
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -106,7 +143,7 @@ public class Console : MonoBehaviour { public static bool m_visible; public stat
 public class Menu : MonoBehaviour { public static bool m_visible; public static bool IsVisible() { return m_visible; } }
 public class TextInput : MonoBehaviour { public static bool m_visible; public static bool IsVisible() { return m_visible; } }
 
-public class Chat : MonoBehaviour
+public partial class Chat : MonoBehaviour
 {
     public static Chat instance;
     public bool m_focused;

@@ -134,6 +134,21 @@ namespace UnityEngine
         /// <summary>Where the object's origin lies in the world.</summary>
         public Vector3 position { get { return Origin(); } set { Place(value); } }
 
+        /// <summary>The rotation as angles in degrees (0 to 360) about x, y and z, applied z, x, then y.</summary>
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                Quaternion q = rotation;
+                float x = MathF.Asin(Math.Clamp(2f * (q.w * q.x - q.y * q.z), -1f, 1f));
+                float y = MathF.Atan2(2f * (q.w * q.y + q.x * q.z), 1f - 2f * (q.x * q.x + q.y * q.y));
+                float z = MathF.Atan2(2f * (q.w * q.z + q.x * q.y), 1f - 2f * (q.x * q.x + q.z * q.z));
+                return new Vector3(Degrees(x), Degrees(y), Degrees(z));
+            }
+        }
+
+        private static float Degrees(float radians) { float degrees = radians * 57.29578f % 360f; return degrees < 0f ? degrees + 360f : degrees; }
+
         public Transform parent { get { return parentNode; } }
 
         /// <summary>The world position as set (a RectTransform places its origin by its layout).</summary>

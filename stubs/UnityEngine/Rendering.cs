@@ -38,6 +38,7 @@ namespace UnityEngine
 
         public Color[] GetPixels() { return (Color[])pixels.Clone(); }
         public void SetPixels(Color[] colors) { Array.Copy(colors, pixels, pixels.Length); }
+        public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i]; }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         /// <summary>Reads a rectangle of RenderTexture.active into this texture at (destX, destY).</summary>
