@@ -5,7 +5,7 @@ using System.Threading;
 using UnityEngine;
 
 Loader.Start(Directory.GetCurrentDirectory());
-Loader.LoadPlugins("BetterCraftingList", "SyncedWebMap", "MultiUserChest", "AltStonePortal");
+Loader.LoadPlugins("GetOffMyLawn", "BetterCraftingList", "SyncedWebMap", "MultiUserChest", "AltStonePortal");
 World.Start(World.Prefabs(), dedicated: true);
 using var stop = new CancellationTokenSource();
 System.Console.CancelKeyPress += (sender, args) => { args.Cancel = true; stop.Cancel(); };

@@ -47,7 +47,7 @@ public static class World
         ItemDrop Item(string name) { return prefabs.Find(p => p.name == name).GetComponent<ItemDrop>(); }
         prefabs.Add(Networked("piece_chest_wood", typeof(Piece), typeof(Container)));
         prefabs.Add(Networked("guard_stone", typeof(Piece), typeof(PrivateArea)));
-        var wall = Networked("wood_wall", typeof(Piece));
+        var wall = Networked("wood_wall", typeof(Piece), typeof(WearNTear));
         wall.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = Item("Wood"), m_amount = 10 } };
         prefabs.Add(wall);
         var fire = Networked("fire_pit", typeof(Fireplace)).GetComponent<Fireplace>();
@@ -62,6 +62,16 @@ public static class World
         var shield = Networked("piece_shieldgenerator", typeof(ShieldGenerator)).GetComponent<ShieldGenerator>();
         shield.m_fuelItems.Add(Item("Resin"));
         prefabs.AddRange(new[] { fire.gameObject, smelter.gameObject, cooking.gameObject, fermenter.gameObject, shield.gameObject });
+        prefabs.Add(Creature("Greyling", Character.Faction.ForestMonsters, typeof(MonsterAI)));
+        prefabs.Add(Creature("Boar", Character.Faction.ForestMonsters, typeof(MonsterAI), typeof(Tameable)));
+        prefabs.Add(Creature("Deer", Character.Faction.AnimalsVeg, typeof(AnimalAI)));
+        var boss = Creature("Eikthyr", Character.Faction.Boss, typeof(MonsterAI));
+        boss.GetComponent<Character>().m_boss = true;
+        prefabs.Add(boss);
+        prefabs.Add(Networked("wood_door", typeof(Door)));
+        var oneWay = Networked("dungeon_forestcrypt_door", typeof(Door));
+        oneWay.GetComponent<Door>().m_canNotBeClosed = true;
+        prefabs.Add(oneWay);
         var finder = ScriptableObject.CreateInstance<StatusEffect>();
         finder.name = "Wishbone";
         finder.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ping } };
@@ -74,6 +84,15 @@ public static class World
     {
         var prefab = Prefab(name);
         prefab.AddComponent<ZNetView>();
+        foreach (var type in components) prefab.AddComponent(type);
+        return prefab;
+    }
+
+    /// <summary>A creature prefab of the faction with its AI and other components.</summary>
+    public static GameObject Creature(string name, Character.Faction faction, params System.Type[] components)
+    {
+        var prefab = Networked(name, typeof(Character));
+        prefab.GetComponent<Character>().m_faction = faction;
         foreach (var type in components) prefab.AddComponent(type);
         return prefab;
     }

@@ -15,6 +15,7 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data) { Logger.Write(level, SourceName, data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
+        public void LogMessage(object data) { Log(LogLevel.Message, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
     }
 

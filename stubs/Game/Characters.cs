@@ -5,12 +5,23 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
+    public enum Faction
+    {
+        Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters,
+        Dverger, PlayerSpawned, TrainingDummy, DeepNorth
+    }
+
     public ZNetView m_nview;
+    public Faction m_faction = Faction.ForestMonsters;
+    public bool m_boss, m_flying;
     public bool m_dead;
     public float m_health = 25f, m_maxHealth = 25f;
 
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool IsDead() { return m_dead; }
+
+    /// <summary>Dungeons and other interiors lie far above the world.</summary>
+    public static bool InInterior(Vector3 position) { return position.y > 3000f; }
     public float GetHealth() { return m_health; }
     public float GetMaxHealth() { return m_maxHealth; }
     public ZDOID GetZDOID() { return m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None; }
@@ -157,4 +168,18 @@ public class Player : Humanoid
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0);
         return true;
     }
+}
+
+public class BaseAI : MonoBehaviour { }
+
+public class MonsterAI : BaseAI
+{
+    public bool m_avoidLand;
+}
+
+public class AnimalAI : BaseAI { }
+
+public class Tameable : MonoBehaviour
+{
+    public float m_tamingTime = 1800f;
 }

@@ -38,11 +38,13 @@ public class WorldGenerator
 
     public WorldGenerator() { instance = this; }
 
-    /// <summary>Rings around the centre: meadows to 1 km, black forest, swamp, mountain, plains, then ocean past 5 km.</summary>
+    /// <summary>Rings around the centre: meadows to 1 km, black forest, swamp, mountain, plains, then ocean past 5 km;
+    /// the far south is Ashlands.</summary>
     public Heightmap.Biome GetBiome(Vector3 point)
     {
         float distance = MathF.Sqrt(point.x * point.x + point.z * point.z);
         if (distance > 5000f) return Heightmap.Biome.Ocean;
+        if (point.z < -4000f) return Heightmap.Biome.AshLands;
         var rings = new[] { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains };
         return rings[(int)(distance / 1000f)];
     }
@@ -54,6 +56,8 @@ public class WorldGenerator
         float swell = 8f * MathF.Sin(wx / 300f) * MathF.Cos(wy / 300f);
         return biome == Heightmap.Biome.Ocean ? 10f + swell : biome == Heightmap.Biome.Mountain ? 120f + swell : 40f + swell;
     }
+
+    public float GetHeight(float wx, float wy) { return GetBiomeHeight(GetBiome(new Vector3(wx, 0f, wy)), wx, wy, out _); }
 
     public static bool InForest(Vector3 pos) { return MathF.Sin(pos.x / 97f) * MathF.Cos(pos.z / 89f) > 0.3f; }
 

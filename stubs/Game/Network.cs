@@ -148,6 +148,43 @@ public class ZDO
     public void Set(int hash, string value) { Put(hash, value); }
     public void Set(string name, string value) { Set(name.GetStableHashCode(), value); }
     public void Set(int hash, Vector3 value) { Put(hash, value); }
+    public Vector2i GetSector() { return ZoneSystem.GetZone(position); }
+
+    /// <summary>Its values, each with a type tag: 0 int, 1 float, 2 long, 3 bool, 4 string, 5 Vector3.</summary>
+    public void Serialize(ZPackage pkg)
+    {
+        pkg.Write(values.Count);
+        foreach (var pair in values)
+        {
+            pkg.Write(pair.Key);
+            switch (pair.Value)
+            {
+                case int v: pkg.Write(0); pkg.Write(v); break;
+                case float v: pkg.Write(1); pkg.Write(v); break;
+                case long v: pkg.Write(2); pkg.Write(v); break;
+                case bool v: pkg.Write(3); pkg.Write(v); break;
+                case string v: pkg.Write(4); pkg.Write(v); break;
+                case Vector3 v: pkg.Write(5); pkg.Write(v); break;
+            }
+        }
+    }
+
+    public void Deserialize(ZPackage pkg)
+    {
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            int hash = pkg.ReadInt();
+            switch (pkg.ReadInt())
+            {
+                case 0: Put(hash, pkg.ReadInt()); break;
+                case 1: Put(hash, pkg.ReadSingle()); break;
+                case 2: Put(hash, pkg.ReadLong()); break;
+                case 3: Put(hash, pkg.ReadBool()); break;
+                case 4: Put(hash, pkg.ReadString()); break;
+                default: Put(hash, pkg.ReadVector3()); break;
+            }
+        }
+    }
 }
 
 public static class ZDOVars
@@ -156,6 +193,12 @@ public static class ZDOVars
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_enabled = "enabled".GetStableHashCode();
+    public static readonly int s_state = "state".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
+    public static readonly int s_eventCreature = "EventCreature".GetStableHashCode();
+    public static readonly int s_velHash = "vel".GetStableHashCode();
+    public static readonly int s_level = "level".GetStableHashCode();
 }
 
 /// <summary>Every ZDO this peer knows, by id.</summary>
@@ -192,7 +235,42 @@ public class ZDOMan
     }
 
     public ZDO GetZDO(ZDOID id) { return id.IsNone() ? null : objects.TryGetValue(id, out var zdo) ? zdo : null; }
-    public void DestroyZDO(ZDO zdo) { objects.Remove(zdo.m_uid); }
+
+    /// <summary>Forgets the ZDO; its object in play goes with it.</summary>
+    public void DestroyZDO(ZDO zdo)
+    {
+        objects.Remove(zdo.m_uid);
+        if (ZNetScene.instance && ZNetScene.instance.m_instances.TryGetValue(zdo, out var view) && view) UnityEngine.Object.Destroy(view.gameObject);
+    }
+
+    /// <summary>Adds the ZDOs whose zones lie within area zones of the sector.</summary>
+    public void FindSectorObjects(Vector2i sector, int area, int distantArea, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
+    {
+        foreach (var zdo in objects.Values)
+        {
+            var zone = zdo.GetSector();
+            if (Math.Abs(zone.x - sector.x) <= area && Math.Abs(zone.y - sector.y) <= area) sectorObjects.Add(zdo);
+        }
+    }
+
+    /// <summary>Takes the ZDO batches the peer sends.</summary>
+    public void AddPeer(ZNetPeer peer) { peer.m_rpc.Register<ZPackage>("ZDOData", RPC_ZDOData); }
+
+    /// <summary>A batch of ZDOs from a peer: count, then each one's id, position, prefab, owner and values. A ZDO
+    /// not known yet is created.</summary>
+    private void RPC_ZDOData(ZRpc rpc, ZPackage pkg)
+    {
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            ZDOID id = pkg.ReadZDOID();
+            Vector3 position = pkg.ReadVector3();
+            int prefab = pkg.ReadInt();
+            var zdo = GetZDO(id) ?? CreateNewZDO(id, position, prefab);
+            zdo.SetPosition(position);
+            zdo.SetOwner(pkg.ReadLong());
+            zdo.Deserialize(pkg);
+        }
+    }
 }
 
 /// <summary>Gives its object a ZDO when it wakes (at its position, with its prefab's hash, owned here).</summary>
@@ -211,6 +289,16 @@ public class ZNetView : MonoBehaviour
     }
 
     private void OnDestroy() { if (m_zdo != null && ZNetScene.instance) ZNetScene.instance.m_instances.Remove(m_zdo); }
+
+    private readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+    public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = (sender, package) => f(sender); }
+    public void InvokeRPC(long targetID, string method, params object[] parameters) { ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters); }
+
+    /// <summary>A routed call to this object.</summary>
+    public void HandleRoutedRPC(ZRoutedRpc.RoutedRPCData data)
+    {
+        if (m_functions.TryGetValue(data.m_methodHash, out var function)) function(data.m_senderPeerID, new ZPackage(data.m_parameters.GetArray()));
+    }
 
     /// <summary>The owner keeps the ZDO's position with the object's, as the game's transform sync does.</summary>
     private void LateUpdate() { if (IsValid() && IsOwner()) m_zdo.SetPosition(transform.position); }
@@ -294,6 +382,7 @@ public class ZNetPeer
     public bool m_server;
 
     public bool IsReady() { return m_uid != 0L; }
+    public Vector3 GetRefPos() { return m_refPos; }
 }
 
 public class ZRoutedRpc
@@ -341,7 +430,13 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
-        var data = new RoutedRPCData { m_senderPeerID = ZNet.GetUID(), m_targetPeerID = targetPeerID, m_methodHash = methodName.GetStableHashCode() };
+        InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
+    }
+
+    /// <summary>A routed call to an object: the peers that get it hand it to their instance of the ZDO's object.</summary>
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
+    {
+        var data = new RoutedRPCData { m_senderPeerID = ZNet.GetUID(), m_targetPeerID = targetPeerID, m_targetZDO = targetZDO, m_methodHash = methodName.GetStableHashCode() };
         ZRpc.Serialize(parameters, data.m_parameters);
         if (targetPeerID != ZNet.GetUID()) Route(data);
         if (targetPeerID == ZNet.GetUID() || targetPeerID == Everybody) Handle(data);
@@ -366,6 +461,12 @@ public class ZRoutedRpc
 
     private void Handle(RoutedRPCData data)
     {
+        if (!data.m_targetZDO.IsNone())
+        {
+            var instance = ZNetScene.instance ? ZNetScene.instance.FindInstance(data.m_targetZDO) : null;
+            if (instance) instance.GetComponent<ZNetView>().HandleRoutedRPC(data);
+            return;
+        }
         if (functions.TryGetValue(data.m_methodHash, out var function)) function(data.m_senderPeerID, new ZPackage(data.m_parameters.GetArray()));
     }
 }

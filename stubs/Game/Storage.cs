@@ -204,6 +204,20 @@ public class Container : MonoBehaviour
     }
 }
 
+/// <summary>A door: its ZDO's state is 0 when closed, 1 or -1 when open.</summary>
+public class Door : MonoBehaviour
+{
+    public ItemDrop m_keyItem;
+    public bool m_canNotBeClosed;
+}
+
+/// <summary>Static solids: built pieces, trees, logs and rocks.</summary>
+public class WearNTear : MonoBehaviour { }
+public class TreeBase : MonoBehaviour { }
+public class TreeLog : MonoBehaviour { }
+public class MineRock : MonoBehaviour { }
+public class MineRock5 : MonoBehaviour { }
+
 public class TombStone : MonoBehaviour { }
 public class Incinerator : MonoBehaviour { }
 
@@ -213,6 +227,9 @@ public class PrivateArea : MonoBehaviour
 {
     public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
     public float m_radius = 32f;
+    public Character.Faction m_ownerFaction = Character.Faction.Players;
+    /// <summary>How many times its shield flashed here.</summary>
+    public int m_flashes;
     public Piece m_piece;
     public ZNetView m_nview;
 
@@ -221,7 +238,10 @@ public class PrivateArea : MonoBehaviour
         m_piece = GetComponent<Piece>();
         m_nview = GetComponent<ZNetView>();
         m_allAreas.Add(this);
+        if (m_nview.IsValid()) m_nview.Register("FlashShield", RPC_FlashShield);
     }
+
+    private void RPC_FlashShield(long uid) { m_flashes++; }
 
     private void OnDestroy() { m_allAreas.Remove(this); }
 

@@ -44,7 +44,11 @@ public class ZNet : MonoBehaviour
     {
         m_peers.Add(peer);
         ZRoutedRpc.instance.AddPeer(peer);
+        ZDOMan.instance.AddPeer(peer);
     }
+
+    /// <summary>Drops the peer's connection.</summary>
+    public void Disconnect(ZNetPeer peer) { m_peers.Remove(peer); }
 }
 
 public class ZNetScene : MonoBehaviour
@@ -62,6 +66,13 @@ public class ZNetScene : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public GameObject GetPrefab(string name) { return m_namedPrefabs.TryGetValue(name, out var prefab) ? prefab : null; }
+    /// <summary>Whether the point lies within the zones around refPoint that a peer keeps loaded (2 zones each way).</summary>
+    public static bool InActiveArea(Vector3 point, Vector3 refPoint)
+    {
+        Vector2i zone = ZoneSystem.GetZone(point), center = ZoneSystem.GetZone(refPoint);
+        return System.Math.Abs(zone.x - center.x) <= 2 && System.Math.Abs(zone.y - center.y) <= 2;
+    }
+
     public GameObject GetPrefab(int hash) { return m_prefabs.Find(prefab => prefab.name.GetStableHashCode() == hash); }
 
     /// <summary>The object in play for each ZDO.</summary>
@@ -107,6 +118,8 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance;
     public readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>();
     public float m_waterLevel = 30f;
+    /// <summary>How many zones each way around a peer stay loaded.</summary>
+    public int m_activeArea = 2;
     /// <summary>The placed locations (a run adds them) and their map icons by location name.</summary>
     public readonly List<LocationInstance> m_locationInstances = new List<LocationInstance>();
     public readonly Dictionary<string, string> m_locationIcons = new Dictionary<string, string>();
@@ -124,6 +137,15 @@ public class ZoneSystem : MonoBehaviour
         foreach (var location in m_locationInstances)
             if (location.m_name == name && Vector3.Distance(location.m_position, point) < best) { closest = location; best = Vector3.Distance(location.m_position, point); }
         return best < float.MaxValue;
+    }
+
+    /// <summary>The 64 m zone a position lies in.</summary>
+    public static Vector2i GetZone(Vector3 point) { return new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f)); }
+
+    /// <summary>Lava lies in patches of the Ashlands.</summary>
+    public bool IsLava(Vector3 position, bool defaultTrue = false)
+    {
+        return WorldGenerator.instance.GetBiome(position) == Heightmap.Biome.AshLands && Mathf.Sin(position.x / 40f) * Mathf.Cos(position.z / 40f) > 0.5f;
     }
 
     public void GetLocationIcons(Dictionary<Vector3, string> icons)

@@ -100,11 +100,39 @@ namespace UnityEngine
         public static int Max(int a, int b) { return Math.Max(a, b); }
         public static float Clamp(float value, float min, float max) { return Math.Clamp(value, min, max); }
         public static int CeilToInt(float value) { return (int)Math.Ceiling(value); }
+        public static int FloorToInt(float value) { return (int)Math.Floor(value); }
+        public const float PI = MathF.PI;
+        public static float Sqrt(float value) { return MathF.Sqrt(value); }
+        public static float Sin(float value) { return MathF.Sin(value); }
+        public static float Cos(float value) { return MathF.Cos(value); }
+        public static float Atan2(float y, float x) { return MathF.Atan2(y, x); }
         public static float Sign(float value) { return value >= 0f ? 1f : -1f; }
         public static float Clamp01(float value) { return Math.Clamp(value, 0f, 1f); }
         public static float LinearToGammaSpace(float value)
         {
             return value <= 0.0031308f ? value * 12.92f : 1.055f * MathF.Pow(value, 1f / 2.4f) - 0.055f;
         }
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>Random numbers, as Unity's Random gives them.</summary>
+    public static class Random
+    {
+        private static readonly System.Random source = new System.Random();
+        public static float Range(float minInclusive, float maxInclusive) { return minInclusive + (float)source.NextDouble() * (maxInclusive - minInclusive); }
+    }
+
+    /// <summary>A physics body: its velocities and position.</summary>
+    public sealed class Rigidbody : Component
+    {
+        public Vector3 linearVelocity, angularVelocity, position;
+    }
+
+    public static class Physics
+    {
+        /// <summary>Hands transform changes to the physics scene; the stand-in has no separate physics scene.</summary>
+        public static void SyncTransforms() { }
     }
 }
