@@ -44,7 +44,7 @@ internal static class Hooks
             {
                 // The behavior state is reset each tick before the native update, so a state left
                 // from the previous frame is never read as current.
-                mind.State = Behavior.Unknown;
+                mind.State = 0;
             }
         }
 
@@ -131,10 +131,10 @@ internal static class Hooks
             }
 
             var direct = __instance.GetStaticTarget();
-            if (direct != null && plugin.Protected(direct.transform.position))
+            if (direct != null && plugin.Protected(direct.transform.position, 0))
             {
                 StaticTargetField.SetValue(__instance, null);
-                plugin.Mark(__instance);
+                plugin.Mark(__instance, 1);
             }
         }
     }
@@ -332,9 +332,9 @@ internal static class Hooks
             return true;
         }
 
-        if (target is Player && plugin.Protected(target.transform.position))
+        if (target is Player && plugin.Protected(target.transform.position, 0))
         {
-            plugin.Mark(ai);
+            plugin.Mark(ai, 1);
             return true;
         }
 
@@ -349,7 +349,7 @@ internal static class Hooks
             var plugin = Plugin.Instance;
             // A hit from a player standing in a protected area starts a retreat away from that
             // player's position.
-            if (plugin != null && __1 is Player && plugin.Protected(__1.transform.position))
+            if (plugin != null && __1 is Player && plugin.Protected(__1.transform.position, 0))
             {
                 plugin.BeginRetreat(__instance, __1.transform.position);
             }
@@ -371,14 +371,14 @@ internal static class Hooks
             var direct = __instance.GetStaticTarget();
             // The native attack runs only if there is no active retreat and neither the creature
             // target nor the static target is protected.
-            if (plugin.GetMind(__instance).RetreatUntil <= Plugin.Now && !(target is Player && plugin.Protected(target.transform.position)) &&
-                !(direct != null && plugin.Protected(direct.transform.position)))
+            if (plugin.GetMind(__instance).RetreatUntil <= Plugin.Now && !(target is Player && plugin.Protected(target.transform.position, 0)) &&
+                !(direct != null && plugin.Protected(direct.transform.position, 0)))
             {
                 return true;
             }
 
             ClearTargets(__instance);
-            plugin.Mark(__instance);
+            plugin.Mark(__instance, 1);
             __result = false;
             return false;
         }
@@ -406,7 +406,7 @@ internal static class Hooks
             return false;
         }
 
-        if (!(target is Player) || !plugin.Protected(target.transform.position))
+        if (!(target is Player) || !plugin.Protected(target.transform.position, 0))
         {
             return true;
         }
@@ -415,7 +415,7 @@ internal static class Hooks
         // players it cannot sense or may not target leave no mark.
         if (!target.IsDead() && !target.m_aiSkipTarget && ai.CanSenseTarget(target))
         {
-            plugin.Mark(ai);
+            plugin.Mark(ai, 1);
         }
 
         return false;

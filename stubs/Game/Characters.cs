@@ -1,5 +1,6 @@
 // Stand-in for the game's characters and the local player, with the members the plug-ins use: the inventory, custom
-// data, controls, crafting and build requirements, and placing a piece where the placement ghost stands.
+// data, controls, crafting and build requirements, and placing a piece where the placement ghost stands. A character
+// other than a player moves where its AI steers it, on the ground.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -11,13 +12,61 @@ public class Character : MonoBehaviour
         Dverger, PlayerSpawned, TrainingDummy, DeepNorth
     }
 
+    private static readonly List<Character> s_characters = new List<Character>();
     public ZNetView m_nview;
+    public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
-    public bool m_boss, m_flying;
+    public bool m_boss, m_flying, m_aiSkipTarget;
+    public string m_defeatSetGlobalKey = "";
+    public int m_bossOrder;
     public bool m_dead;
     public float m_health = 25f, m_maxHealth = 25f;
+    public float m_radius = 0.5f, m_walkSpeed = 2f, m_runSpeed = 6f;
+    /// <summary>Where its AI or its player steers it, and whether it runs.</summary>
+    public Vector3 m_moveDir;
+    public bool m_run;
+    protected BaseAI m_baseAI;
 
-    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
+    protected virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_baseAI = GetComponent<BaseAI>();
+        s_characters.Add(this);
+    }
+
+    protected virtual void OnDestroy() { s_characters.Remove(this); }
+
+    /// <summary>The owner moves the character along its steering, on the ground unless it flies.</summary>
+    private void Update()
+    {
+        if (m_moveDir == Vector3.zero || !IsOwner()) return;
+        Vector3 position = transform.position + m_moveDir * ((m_run ? m_runSpeed : m_walkSpeed) * Time.deltaTime);
+        if (!m_flying && Heightmap.GetHeight(position, out float height)) position.y = height;
+        transform.position = position;
+    }
+
+    public static List<Character> GetAllCharacters() { return s_characters; }
+    public Faction GetFaction() { return m_faction; }
+    public bool IsBoss() { return m_boss; }
+    public bool IsPlayer() { return this is Player; }
+    public bool IsTamed() { return m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed); }
+    public int BossOrder() { return m_bossOrder; }
+    public BaseAI GetBaseAI() { return m_baseAI; }
+    public bool IsOwner() { return m_nview.IsValid() && m_nview.IsOwner(); }
+    public float GetRadius() { return m_radius; }
+    public bool IsFlying() { return m_flying; }
+    public bool IsSwimming() { return transform.position.y < (ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f) - 1f; }
+    public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
+    public void SetRun(bool run) { m_run = run; }
+    public void StopMovement() { m_moveDir = Vector3.zero; }
+
+    /// <summary>Takes the hit's damage; its AI learns who hit it.</summary>
+    public void Damage(HitData hit)
+    {
+        m_health -= hit.m_damage;
+        if (m_baseAI) m_baseAI.OnDamaged(hit.m_damage, hit.GetAttacker());
+    }
+
     public bool IsDead() { return m_dead; }
 
     /// <summary>Dungeons and other interiors lie far above the world.</summary>
@@ -58,7 +107,6 @@ public class Player : Humanoid
     public PlacementStatus m_placementStatus;
     public float m_placePressedTime = -1000f;
     /// <summary>The controls last set, as the player's movement and attacks read them.</summary>
-    public Vector3 m_moveDir;
     public bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_block, m_blockHold, m_jump, m_crouch, m_run, m_dodge;
     private bool m_autoRun;
 
@@ -71,7 +119,11 @@ public class Player : Humanoid
         s_players.Add(this);
     }
 
-    private void OnDestroy() { s_players.Remove(this); }
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+    }
 
     public static List<Player> GetAllPlayers() { return s_players; }
     public float GetBodyArmor() { return m_bodyArmor; }
@@ -168,18 +220,4 @@ public class Player : Humanoid
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0);
         return true;
     }
-}
-
-public class BaseAI : MonoBehaviour { }
-
-public class MonsterAI : BaseAI
-{
-    public bool m_avoidLand;
-}
-
-public class AnimalAI : BaseAI { }
-
-public class Tameable : MonoBehaviour
-{
-    public float m_tamingTime = 1800f;
 }

@@ -139,7 +139,7 @@ public class ZDO
 
     public void Set(int hash, float value) { Put(hash, value); }
     public void Set(string name, float value) { Set(name.GetStableHashCode(), value); }
-    public void Set(int hash, int value) { Put(hash, value); }
+    public void Set(int hash, int value, bool okForNotOwner = false) { Put(hash, value); }
     public void Set(string name, int value) { Set(name.GetStableHashCode(), value); }
     public void Set(int hash, long value) { Put(hash, value); }
     public void Set(string name, long value) { Set(name.GetStableHashCode(), value); }
@@ -292,6 +292,14 @@ public class ZNetView : MonoBehaviour
 
     private readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
     public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = (sender, package) => f(sender); }
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
+    {
+        m_functions[name.GetStableHashCode()] = (sender, package) =>
+            f(sender, (T)ZRpc.Read(package, typeof(T)), (U)ZRpc.Read(package, typeof(U)), (V)ZRpc.Read(package, typeof(V)));
+    }
+
+    /// <summary>Calls the object's RPC on the peer that owns it.</summary>
+    public void InvokeRPC(string method, params object[] parameters) { InvokeRPC(m_zdo.GetOwner(), method, parameters); }
     public void InvokeRPC(long targetID, string method, params object[] parameters) { ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters); }
 
     /// <summary>A routed call to this object.</summary>

@@ -32,6 +32,7 @@ public class ZNet : MonoBehaviour
 
     public void Shutdown(bool save = true) { }
     public long GetWorldUID() { return m_worldUID; }
+    public double GetTimeSeconds() { return Time.time; }
     public bool IsDedicated() { return m_isDedicated; }
     public bool IsServer() { return m_isServer; }
     public static long GetUID() { return ZDOMan.GetSessionID(); }
@@ -116,7 +117,8 @@ public enum GlobalKeys { NoCraftCost, NoBuildCost }
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
-    public readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>();
+    /// <summary>The world's global keys that are set (a boss's defeat key, say); a run sets them.</summary>
+    public readonly HashSet<string> m_globalKeys = new HashSet<string>();
     public float m_waterLevel = 30f;
     /// <summary>How many zones each way around a peer stay loaded.</summary>
     public int m_activeArea = 2;
@@ -157,7 +159,8 @@ public class ZoneSystem : MonoBehaviour
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
-    public bool GetGlobalKey(GlobalKeys key) { return m_globalKeys.Contains(key); }
+    public bool GetGlobalKey(GlobalKeys key) { return m_globalKeys.Contains(key.ToString()); }
+    public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name); }
 }
 
 /// <summary>The screens that take the keyboard; a run opens them by setting m_visible.</summary>

@@ -43,4 +43,5 @@ namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 }

@@ -40,6 +40,7 @@ namespace UnityEngine
                 else if (routine.startFrame != Time.frameCount && routine.resumeAt <= Time.time && (routine.waitingFor == null || routine.waitingFor.done)) Step(routine);
             }
             foreach (var behaviour in behaviours) if (Running(behaviour) && behaviour.started) Send(behaviour, "LateUpdate");
+            GUI.NewFrame();
             foreach (var behaviour in behaviours) if (Running(behaviour) && behaviour.started) Send(behaviour, "OnGUI");
             foreach (var entry in doomed.ToArray())
                 if (entry.Value <= Time.time) { doomed.Remove(entry); DestroyNow(entry.Key); }

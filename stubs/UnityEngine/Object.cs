@@ -15,6 +15,7 @@ namespace UnityEngine
         private string objectName = "";
 
         public virtual string name { get { return objectName; } set { objectName = value; } }
+        public HideFlags hideFlags;
         public int GetInstanceID() { return id; }
         public override string ToString() { return name; }
         public override int GetHashCode() { return id; }
@@ -40,6 +41,9 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52 }
+
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() { return new T(); }
@@ -50,6 +54,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool active = true;
         internal bool prefab;
+        public int layer;
 
         /// <summary>A new object; a RectTransform among the component types takes the Transform's place.</summary>
         public GameObject(string name = "New Game Object", params Type[] components)
@@ -128,11 +133,14 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         internal Transform parentNode;
         [SerializeField] private Vector3 place;
+        /// <summary>The rotation in the world (a child does not turn with its parent).</summary>
         public Quaternion rotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        /// <summary>Where the object's origin lies in the world.</summary>
+        /// <summary>Where the object's origin lies in the world; it moves with its parent.</summary>
         public Vector3 position { get { return Origin(); } set { Place(value); } }
+        public Vector3 localPosition { get { return place; } set { place = value; } }
+        public Vector3 lossyScale { get { return parentNode == null ? localScale : Vector3.Scale(parentNode.lossyScale, localScale); } }
 
         /// <summary>The rotation as angles in degrees (0 to 360) about x, y and z, applied z, x, then y.</summary>
         public Vector3 eulerAngles
@@ -151,13 +159,20 @@ namespace UnityEngine
 
         public Transform parent { get { return parentNode; } }
 
-        /// <summary>The world position as set (a RectTransform places its origin by its layout).</summary>
-        internal virtual Vector3 Origin() { return place; }
-        internal virtual void Place(Vector3 value) { place = value; }
-        public Vector3 TransformPoint(Vector3 point) { return Origin() + point; }
-        public Vector3 InverseTransformPoint(Vector3 point) { return point - Origin(); }
-        public Vector3 TransformVector(Vector3 vector) { return vector; }
-        public Vector3 InverseTransformVector(Vector3 vector) { return vector; }
+        /// <summary>The local position placed by the parent (a RectTransform places its origin by its layout).</summary>
+        internal virtual Vector3 Origin() { return parentNode == null ? place : parentNode.TransformPoint(place); }
+        internal virtual void Place(Vector3 value) { place = parentNode == null ? value : parentNode.InverseTransformPoint(value); }
+
+        /// <summary>Local to world: scaled, rotated, then moved to the origin.</summary>
+        public Vector3 TransformPoint(Vector3 point) { return Origin() + TransformVector(point); }
+        public Vector3 InverseTransformPoint(Vector3 point) { return InverseTransformVector(point - Origin()); }
+        public Vector3 TransformVector(Vector3 vector) { return rotation * Vector3.Scale(lossyScale, vector); }
+        public Vector3 InverseTransformVector(Vector3 vector)
+        {
+            Vector3 scale = lossyScale, turned = Quaternion.Inverse(rotation) * vector;
+            return new Vector3(turned.x / scale.x, turned.y / scale.y, turned.z / scale.z);
+        }
+        public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
 
         public void SetAsLastSibling()
         {
@@ -168,9 +183,11 @@ namespace UnityEngine
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
+            Vector3 world = position;
             parentNode?.children.Remove(this);
             parentNode = newParent;
             newParent?.children.Add(this);
+            if (worldPositionStays && !(this is RectTransform)) position = world;
             if (gameObject.activeInHierarchy) Engine.Awaken(gameObject);
         }
 

@@ -38,6 +38,7 @@ namespace UnityEngine
 
         public Color[] GetPixels() { return (Color[])pixels.Clone(); }
         public void SetPixels(Color[] colors) { Array.Copy(colors, pixels, pixels.Length); }
+        public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i]; }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
@@ -146,6 +147,9 @@ namespace UnityEngine
         /// <summary>The shader's properties by name and type, in order.</summary>
         public List<KeyValuePair<string, ShaderPropertyType>> properties = new List<KeyValuePair<string, ShaderPropertyType>>();
 
+        /// <summary>A built-in shader by name.</summary>
+        public static Shader Find(string name) { return new Shader { name = name }; }
+
         public int GetPropertyCount() { return properties.Count; }
         public string GetPropertyName(int index) { return properties[index].Key; }
         public ShaderPropertyType GetPropertyType(int index) { return properties[index].Value; }
@@ -158,6 +162,7 @@ namespace UnityEngine
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
         public Material(Shader shader) { this.shader = shader; }
+        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Material(Material source)
         {
             name = source.name;
@@ -188,6 +193,28 @@ namespace UnityEngine
     }
 
     public sealed class MeshRenderer : Renderer { }
+
+    /// <summary>A line through points; every live one is kept in drawn, so a run can read what is drawn.</summary>
+    public sealed class LineRenderer : Renderer
+    {
+        private static readonly List<LineRenderer> all = new List<LineRenderer>();
+        public bool useWorldSpace = true, loop, receiveShadows = true;
+        public float startWidth = 1f, endWidth = 1f;
+        public Color startColor = Color.white, endColor = Color.white;
+        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
+        public int positionCount;
+        public Vector3[] positions = new Vector3[0];
+
+        public LineRenderer() { all.Add(this); }
+
+        public static List<LineRenderer> drawn { get { all.RemoveAll(line => !line); return all; } }
+
+        public void SetPositions(Vector3[] points)
+        {
+            positions = (Vector3[])points.Clone();
+            positionCount = points.Length;
+        }
+    }
 
     public sealed class Light : Behaviour
     {

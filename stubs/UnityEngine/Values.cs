@@ -10,6 +10,29 @@ namespace UnityEngine
         public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
         public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
         public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
+        public static Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
+        public static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
+        public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this * (1f / m) : zero; } }
+        public void Normalize() { this = normalized; }
+        public static Vector3 operator *(float d, Vector3 a) { return a * d; }
+        public static Vector3 operator /(Vector3 a, float d) { return new Vector3(a.x / d, a.y / d, a.z / d); }
+        public static Vector3 operator -(Vector3 a) { return new Vector3(-a.x, -a.y, -a.z); }
+        public static bool operator ==(Vector3 a, Vector3 b) { return (a - b).sqrMagnitude < 1e-10f; }
+        public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
+        public override bool Equals(object other) { return other is Vector3 v && x == v.x && y == v.y && z == v.z; }
+        public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2); }
+        public static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
+        public static Vector3 Min(Vector3 a, Vector3 b) { return new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z)); }
+        public static Vector3 Max(Vector3 a, Vector3 b) { return new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z)); }
+        public static float Dot(Vector3 a, Vector3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
+        public static Vector3 Cross(Vector3 a, Vector3 b) { return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x); }
+        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { return a + (b - a) * Mathf.Clamp01(t); }
+        public override string ToString() { return ToString("F2"); }
+        public string ToString(string format)
+        {
+            var culture = System.Globalization.CultureInfo.InvariantCulture;
+            return "(" + x.ToString(format, culture) + ", " + y.ToString(format, culture) + ", " + z.ToString(format, culture) + ")";
+        }
         public float sqrMagnitude { get { return x * x + y * y + z * z; } }
         public float magnitude { get { return MathF.Sqrt(sqrMagnitude); } }
         public static float Distance(Vector3 a, Vector3 b) { return (a - b).magnitude; }
@@ -29,6 +52,7 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
         public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
         public static Vector2 Scale(Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
+        public float magnitude { get { return MathF.Sqrt(x * x + y * y); } }
         public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
     }
 
@@ -43,6 +67,28 @@ namespace UnityEngine
         public float x, y, z, w;
         public static Quaternion identity { get { return new Quaternion { w = 1f }; } }
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+
+        /// <summary>A rotation of z degrees about z, then x about x, then y about y.</summary>
+        public static Quaternion Euler(float x, float y, float z)
+        {
+            float rx = x * MathF.PI / 360f, ry = y * MathF.PI / 360f, rz = z * MathF.PI / 360f;
+            Quaternion qx = new Quaternion(MathF.Sin(rx), 0f, 0f, MathF.Cos(rx)), qy = new Quaternion(0f, MathF.Sin(ry), 0f, MathF.Cos(ry)), qz = new Quaternion(0f, 0f, MathF.Sin(rz), MathF.Cos(rz));
+            return qy * qx * qz;
+        }
+
+        public static Quaternion Inverse(Quaternion q) { return new Quaternion(-q.x, -q.y, -q.z, q.w); }
+
+        public static Quaternion operator *(Quaternion a, Quaternion b)
+        {
+            return new Quaternion(a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y, a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
+                a.w * b.z + a.x * b.y - a.y * b.x + a.z * b.w, a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
+        }
+
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            Vector3 u = new Vector3(q.x, q.y, q.z);
+            return u * (2f * Vector3.Dot(u, v)) + v * (q.w * q.w - Vector3.Dot(u, u)) + Vector3.Cross(u, v) * (2f * q.w);
+        }
 
         /// <summary>The angle in degrees between two rotations.</summary>
         public static float Angle(Quaternion a, Quaternion b)
@@ -80,6 +126,7 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }
         public static Color black { get { return new Color(0f, 0f, 0f, 1f); } }
+        public static Color cyan { get { return new Color(0f, 1f, 1f, 1f); } }
         public static Color operator *(Color c, float d) { return new Color(c.r * d, c.g * d, c.b * d, c.a * d); }
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -95,6 +142,7 @@ namespace UnityEngine
         public static float Max(float a, float b) { return Math.Max(a, b); }
         public static float Abs(float value) { return Math.Abs(value); }
         public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
+        public static bool Approximately(float a, float b) { return Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), 1E-45f * 8f); }
         public static int Min(int a, int b) { return Math.Min(a, b); }
         public static float Min(float a, float b) { return Math.Min(a, b); }
         public static int Max(int a, int b) { return Math.Max(a, b); }
@@ -122,17 +170,5 @@ namespace UnityEngine
     {
         private static readonly System.Random source = new System.Random();
         public static float Range(float minInclusive, float maxInclusive) { return minInclusive + (float)source.NextDouble() * (maxInclusive - minInclusive); }
-    }
-
-    /// <summary>A physics body: its velocities and position.</summary>
-    public sealed class Rigidbody : Component
-    {
-        public Vector3 linearVelocity, angularVelocity, position;
-    }
-
-    public static class Physics
-    {
-        /// <summary>Hands transform changes to the physics scene; the stand-in has no separate physics scene.</summary>
-        public static void SyncTransforms() { }
     }
 }
