@@ -47,7 +47,7 @@ public static class World
         ItemDrop Item(string name) { return prefabs.Find(p => p.name == name).GetComponent<ItemDrop>(); }
         prefabs.Add(Networked("piece_chest_wood", typeof(Piece), typeof(Container)));
         prefabs.Add(Networked("guard_stone", typeof(Piece), typeof(PrivateArea)));
-        var wall = Networked("wood_wall", typeof(Piece), typeof(WearNTear));
+        var wall = Networked("wood_wall", typeof(Piece), typeof(WearNTear), typeof(StaticTarget));
         wall.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = Item("Wood"), m_amount = 10 } };
         prefabs.Add(wall);
         var fire = Networked("fire_pit", typeof(Fireplace)).GetComponent<Fireplace>();
@@ -65,13 +65,23 @@ public static class World
         prefabs.Add(Creature("Greyling", Character.Faction.ForestMonsters, typeof(MonsterAI)));
         prefabs.Add(Creature("Boar", Character.Faction.ForestMonsters, typeof(MonsterAI), typeof(Tameable)));
         prefabs.Add(Creature("Deer", Character.Faction.AnimalsVeg, typeof(AnimalAI)));
+        prefabs.Add(Creature("Skeleton", Character.Faction.Undead, typeof(MonsterAI)));
         var boss = Creature("Eikthyr", Character.Faction.Boss, typeof(MonsterAI));
         boss.GetComponent<Character>().m_boss = true;
+        boss.GetComponent<Character>().m_defeatSetGlobalKey = "defeated_eikthyr";
         prefabs.Add(boss);
         prefabs.Add(Networked("wood_door", typeof(Door)));
         var oneWay = Networked("dungeon_forestcrypt_door", typeof(Door));
         oneWay.GetComponent<Door>().m_canNotBeClosed = true;
         prefabs.Add(oneWay);
+        var workbench = Networked("piece_workbench", typeof(Piece), typeof(CraftingStation));
+        var playerBase = Child(workbench, "PlayerBase");
+        playerBase.AddComponent<SphereCollider>().radius = 20f;
+        playerBase.AddComponent<EffectArea>().m_type = EffectArea.Type.PlayerBase;
+        prefabs.Add(workbench);
+        prefabs.Add(Networked("Crow", typeof(RandomFlyingBird)));
+        prefabs.Add(Networked("rock4_forest", typeof(MineRock)));
+        prefabs.Add(Networked("arrow_wood_projectile", typeof(Projectile)));
         var finder = ScriptableObject.CreateInstance<StatusEffect>();
         finder.name = "Wishbone";
         finder.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ping } };
@@ -91,8 +101,9 @@ public static class World
     /// <summary>A creature prefab of the faction with its AI and other components.</summary>
     public static GameObject Creature(string name, Character.Faction faction, params System.Type[] components)
     {
-        var prefab = Networked(name, typeof(Character));
+        var prefab = Networked(name, typeof(Character), typeof(CapsuleCollider));
         prefab.GetComponent<Character>().m_faction = faction;
+        prefab.GetComponent<Character>().m_name = "$enemy_" + name.ToLowerInvariant();
         foreach (var type in components) prefab.AddComponent(type);
         return prefab;
     }
@@ -202,6 +213,7 @@ public static class World
         body.transform.position = position;
         body.AddComponent<ZNetView>();
         Player.m_localPlayer = body.AddComponent<Player>();
+        Player.m_localPlayer.m_faction = Character.Faction.Players;
         Player.m_localPlayer.m_playerID = playerID;
         Player.m_localPlayer.m_playerName = "Player" + playerID;
         body.SetActive(true);
@@ -233,6 +245,7 @@ public static class World
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("Chat").AddComponent<Chat>();
         new WorldGenerator();
+        new GameObject("_Pathfinding").AddComponent<Pathfinding>();
         new GameObject("_Minimap").AddComponent<Minimap>();
         return scene;
     }

@@ -245,7 +245,9 @@ public class MonsterAI : BaseAI
             m_character.StopMovement();
             return true;
         }
-        if (Vector3.Distance(transform.position, target.transform.position) > m_attackRange)
+        Vector3 offset = target.transform.position - transform.position;
+        offset.y = 0f;
+        if (offset.magnitude > m_attackRange)
         {
             MoveTo(dt, target.transform.position, m_attackRange, true);
             return true;

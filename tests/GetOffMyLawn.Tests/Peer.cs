@@ -13,6 +13,8 @@ namespace GetOffMyLawn.Tests
         private readonly ZRpc end;
         private static uint nextId = 100u;
         public readonly List<ZRoutedRpc.RoutedRPCData> Received = new List<ZRoutedRpc.RoutedRPCData>();
+        /// <summary>The settings replies from the server.</summary>
+        public readonly List<ZPackage> Settings = new List<ZPackage>();
 
         public Peer(long uid, long playerID, string name, Vector3 position)
         {
@@ -27,6 +29,15 @@ namespace GetOffMyLawn.Tests
                 data.Deserialize(package);
                 Received.Add(data);
             });
+            end.Register<ZPackage>("GOML_Config_v2", (rpc, package) => Settings.Add(package));
+        }
+
+        /// <summary>Asks the server for its settings, as the plug-in on a client does.</summary>
+        public void Request()
+        {
+            var request = new ZPackage();
+            request.Write(1);
+            end.Invoke("GOML_Config_v2", request);
         }
 
         public void MoveTo(Vector3 position)

@@ -57,7 +57,7 @@ namespace GetOffMyLawn.Tests
         {
             Ward(new Vector3(60f, Ground, 0f), 11L);
             Ward(new Vector3(0f, Ground, -60f), 11L, enabled: false);
-            Spawn<WearNTear>("wood_wall", 0f, 34f);
+            Spawn<MineRock>("rock4_forest", 0f, 34f);
             var greyling = Spawn<Character>("Greyling", 10f, 0f);
             var northern = Spawn<Character>("Greyling", 0f, 10f);
             var deer = Spawn<Character>("Deer", -10f, 0f);
