@@ -107,7 +107,7 @@ public class Player : Humanoid
     public PlacementStatus m_placementStatus;
     public float m_placePressedTime = -1000f;
     /// <summary>The controls last set, as the player's movement and attacks read them.</summary>
-    public bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_block, m_blockHold, m_jump, m_crouch, m_run, m_dodge;
+    public bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_block, m_blockHold, m_jump, m_crouch, m_dodge;
     private bool m_autoRun;
 
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }

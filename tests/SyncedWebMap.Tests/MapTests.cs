@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
@@ -63,7 +64,7 @@ namespace SyncedWebMap.Tests
             base.Dispose();
         }
 
-        private string Get(string path) { return Http.GetStringAsync(address + path).Result; }
+        private Task<string> Get(string path) { return Http.GetStringAsync(address + path); }
 
         private static BitArray Explored() { return (BitArray)AccessTools.Field(typeof(Minimap), "m_explored").GetValue(Minimap.instance); }
 
@@ -154,7 +155,7 @@ namespace SyncedWebMap.Tests
         }
 
         [Fact]
-        public void TheWebMapServesThePageStateTilesBiomesAndAlterations()
+        public async Task TheWebMapServesThePageStateTilesBiomesAndAlterations()
         {
             Server();
             var ann = Connection.Client(200L, "Ann", new Vector3(100f, 0f, 100f));
@@ -165,23 +166,23 @@ namespace SyncedWebMap.Tests
             ann.Send(Wire.Exploration, w => { w.Write(4); w.Write(page.Length); w.Write(page); });
             Loader.RunSeconds(1f);
 
-            string html = Get("");
+            string html = await Get("");
             Assert.Matches("\"map\\.js\\?v=[0-9a-f]{32}\"", html);
-            Assert.Contains("fetch(\"state\"", Get("map.js"));
-            string state = Get("state");
+            Assert.Contains("fetch(\"state\"", await Get("map.js"));
+            string state = await Get("state");
             Assert.Contains("\"players\":[{\"id\":\"200\",\"name\":\"Ann\",\"x\":100,\"z\":100,\"ping\":42,\"biome\":1,\"alterations\":[],\"health\":null", state);
             Assert.Contains("\"tiles\":{\"1/1\":", state);
-            var png = Http.GetByteArrayAsync(address + "tiles/1/1").Result;
+            var png = await Http.GetByteArrayAsync(address + "tiles/1/1");
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
-            var biomes = Http.GetByteArrayAsync(address + "biomes/1/1").Result;
+            var biomes = await Http.GetByteArrayAsync(address + "biomes/1/1");
             Assert.Equal((128 * 128 * 2, (byte)Heightmap.Biome.Meadows), (biomes.Length, biomes[0]));
-            Assert.Equal("{\"labels\":[],\"runs\":[]}", Get("alterations/1/1"));
-            Assert.Equal(HttpStatusCode.NotFound, Http.GetAsync(address + "tiles/9/9").Result.StatusCode);
-            Assert.Equal(HttpStatusCode.MethodNotAllowed, Http.PostAsync(address + "state", new StringContent("x")).Result.StatusCode);
+            Assert.Equal("{\"labels\":[],\"runs\":[]}", await Get("alterations/1/1"));
+            Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync(address + "tiles/9/9")).StatusCode);
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await Http.PostAsync(address + "state", new StringContent("x"))).StatusCode);
         }
 
         [Fact]
-        public void ClientStatsPingsAndPublicChatReachTheWebMap()
+        public async Task ClientStatsPingsAndPublicChatReachTheWebMap()
         {
             Server();
             var ann = Connection.Client(200L, "Ann", new Vector3(100f, 0f, 100f));
@@ -193,14 +194,14 @@ namespace SyncedWebMap.Tests
             ann.Send(Wire.ChatMessage, w => { w.Write((int)Talker.Type.Whisper); w.Write("secret"); });
             ann.Send(Wire.ChatMessage, w => { w.Write((int)Talker.Type.Normal); w.Write("hello"); });
             Loader.RunSeconds(0.5f);
-            string state = Get("state");
+            string state = await Get("state");
             Assert.Contains("\"health\":20,\"maxHealth\":25,\"armor\":8,\"boat\":{\"id\":\"200:7\",\"x\":110,\"z\":90,\"heading\":90,", state);
             Assert.Contains("\"pings\":[{\"id\":", state);
             Assert.Contains("\"name\":\"Ann\",\"x\":300,\"z\":400}]", state);
             Assert.Contains("\"text\":\"hello\"}]", state);
             Assert.DoesNotContain("secret", state);
             Loader.RunSeconds(8f);
-            Assert.Contains("\"pings\":[]", Get("state"));
+            Assert.Contains("\"pings\":[]", await Get("state"));
         }
 
         [Fact]
