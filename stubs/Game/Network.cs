@@ -73,7 +73,6 @@ public class ZPackage
     public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
 
     public void Write(int data) { writer.Write(data); }
-    public void Write(uint data) { writer.Write(data); }
     public void Write(long data) { writer.Write(data); }
     public void Write(float data) { writer.Write(data); }
     public void Write(bool data) { writer.Write(data); }
@@ -84,7 +83,6 @@ public class ZPackage
     public void Write(ZDOID id) { writer.Write(id.UserID); writer.Write(id.ID); }
 
     public int ReadInt() { return reader.ReadInt32(); }
-    public uint ReadUInt() { return reader.ReadUInt32(); }
     public long ReadLong() { return reader.ReadInt64(); }
     public float ReadSingle() { return reader.ReadSingle(); }
     public bool ReadBool() { return reader.ReadBoolean(); }
@@ -97,8 +95,6 @@ public class ZPackage
     public byte[] GetArray() { writer.Flush(); return stream.ToArray(); }
     public string GetBase64() { return Convert.ToBase64String(GetArray()); }
     public int Size() { return (int)stream.Length; }
-    public int GetPos() { return (int)stream.Position; }
-    public void SetPos(int pos) { stream.Position = pos; }
 }
 
 /// <summary>An object's network record: its values by key hash, owner, position and prefab.</summary>
