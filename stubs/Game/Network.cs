@@ -122,19 +122,16 @@ public class ZDO
     private void Put(int hash, object value) { values[hash] = value; DataRevision++; }
 
     public float GetFloat(int hash, float defaultValue = 0f) { return Get(hash, defaultValue); }
-    public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(name.GetStableHashCode(), defaultValue); }
     public int GetInt(int hash, int defaultValue = 0) { return Get(hash, defaultValue); }
     public int GetInt(string name, int defaultValue = 0) { return GetInt(name.GetStableHashCode(), defaultValue); }
     public long GetLong(int hash, long defaultValue = 0L) { return Get(hash, defaultValue); }
     public long GetLong(string name, long defaultValue = 0L) { return GetLong(name.GetStableHashCode(), defaultValue); }
     public bool GetBool(int hash, bool defaultValue = false) { return Get(hash, defaultValue); }
-    public bool GetBool(string name, bool defaultValue = false) { return GetBool(name.GetStableHashCode(), defaultValue); }
     public string GetString(int hash, string defaultValue = "") { return Get(hash, defaultValue); }
     public string GetString(string name, string defaultValue = "") { return GetString(name.GetStableHashCode(), defaultValue); }
     public Vector3 GetVec3(int hash, Vector3 defaultValue) { return Get(hash, defaultValue); }
 
     public void Set(int hash, float value) { Put(hash, value); }
-    public void Set(string name, float value) { Set(name.GetStableHashCode(), value); }
     public void Set(int hash, int value, bool okForNotOwner = false) { Put(hash, value); }
     public void Set(string name, int value) { Set(name.GetStableHashCode(), value); }
     public void Set(int hash, long value) { Put(hash, value); }

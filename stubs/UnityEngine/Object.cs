@@ -187,7 +187,7 @@ namespace UnityEngine
             parentNode?.children.Remove(this);
             parentNode = newParent;
             newParent?.children.Add(this);
-            if (worldPositionStays && !(this is RectTransform)) position = world;
+            if (worldPositionStays) position = world;
             if (gameObject.activeInHierarchy) Engine.Awaken(gameObject);
         }
 
