@@ -118,6 +118,8 @@ internal sealed class WardEnforcer
     private ZNetScene? _scene;
     private float _scanTimer;
     private float _summaryAt = Time.time + SummaryInterval;
+    /// <summary>True while the doors are processed: door closing measures the ward's own radius, without RadiusBonus.</summary>
+    private static bool _doorScan;
 
     public WardEnforcer() => Current = this;
 
@@ -158,7 +160,9 @@ internal sealed class WardEnforcer
 
         if (GomlConfig.AutoCloseEnabled.Value)
         {
+            _doorScan = true;
             Doors.Process(Wards, _doors, _players, Catalog, now);
+            _doorScan = false;
         }
 
         Shield.Pulse(Wards, now);
@@ -167,14 +171,15 @@ internal sealed class WardEnforcer
     }
 
     /// <summary>
-    /// The index of the first ward whose reach (radius plus RadiusBonus, measured on the ground) holds the position,
-    /// within MaxVerticalDistance of the ward stone when that is above 0; -1 when there is none.
+    /// The index of the first ward whose reach (measured on the ground: radius plus RadiusBonus for creature blocking,
+    /// the radius alone for door closing) holds the position, within MaxVerticalDistance of the ward stone when that
+    /// is above 0; -1 when there is none.
     /// </summary>
     public static int FindContainingWard(List<WardZone> wards, Vector3 position)
     {
         for (int i = 0; i < wards.Count; i++)
         {
-            if (Contains(wards[i], position))
+            if (Contains(wards[i], position, _doorScan ? 0f : GomlConfig.RadiusBonus.Value))
             {
                 return i;
             }
@@ -183,11 +188,11 @@ internal sealed class WardEnforcer
         return -1;
     }
 
-    private static bool Contains(in WardZone ward, Vector3 position)
+    private static bool Contains(in WardZone ward, Vector3 position, float bonus)
     {
         float dx = position.x - ward.Center.x;
         float dz = position.z - ward.Center.z;
-        float reach = ward.Radius + GomlConfig.RadiusBonus.Value;
+        float reach = ward.Radius + bonus;
         float vertical = GomlConfig.MaxVerticalDistance.Value;
         return dx * dx + dz * dz < reach * reach && (vertical <= 0f || Mathf.Abs(position.y - ward.Center.y) <= vertical);
     }
@@ -276,7 +281,7 @@ internal sealed class WardEnforcer
                 foreach (WardZone ward in Wards)
                 {
                     ZDO? zdo = ZDOMan.instance.GetZDO(ward.Id);
-                    if (visitor.Id == 0 || zdo == null || !Contains(ward, visitor.Position) || Invited(zdo, visitor.Id))
+                    if (visitor.Id == 0 || zdo == null || !Contains(ward, visitor.Position, 0f) || Invited(zdo, visitor.Id))
                     {
                         continue;
                     }

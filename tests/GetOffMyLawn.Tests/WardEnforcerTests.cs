@@ -22,6 +22,7 @@ namespace GetOffMyLawn.Tests
             World.Start(World.Prefabs(), dedicated: true);
             Mode("Bounce");
             Setting<int>("2 - Creature Blocking", "DespawnAfterBounces").Value = 0;
+            Setting<float>("2 - Creature Blocking", "RadiusBonus").Value = 0f;
             Setting<bool>("4 - Visible Shield", "AlwaysVisible").Value = false;
             Setting<float>("5 - Trespass Notice", "CooldownSeconds").Value = 300f;
             Setting<bool>("1 - General", "VerboseLogging").Value = false;
@@ -128,11 +129,17 @@ namespace GetOffMyLawn.Tests
             var oneWay = Door("dungeon_forestcrypt_door", 12f);
             var outside = Door("wood_door", 50f);
             var watched = Door("wood_door", -10f);
+            // RadiusBonus widens creature blocking only: a door 33.5 m out stays open while a creature there is bounced.
+            Setting<float>("2 - Creature Blocking", "RadiusBonus").Value = 3f;
+            var beyond = Door("wood_door", 32f);
+            var greyling = Spawn<Character>("Greyling", 33.5f, 0f);
             ann.MoveTo(new Vector3(-11f, Ground, 10f));
-            Loader.RunSeconds(9f);
+            Loader.RunSeconds(0.4f);
+            Assert.Equal(37f, Flat(greyling.transform.position, Vector3.zero), 2);
+            Loader.RunSeconds(8.6f);
             Assert.Equal(1, door.GetInt(ZDOVars.s_state));
             Loader.RunSeconds(1.5f);
-            Assert.Equal((0, 1, 1, 1), (door.GetInt(ZDOVars.s_state), oneWay.GetInt(ZDOVars.s_state), outside.GetInt(ZDOVars.s_state), watched.GetInt(ZDOVars.s_state)));
+            Assert.Equal((0, 1, 1, 1, 1), (door.GetInt(ZDOVars.s_state), oneWay.GetInt(ZDOVars.s_state), outside.GetInt(ZDOVars.s_state), watched.GetInt(ZDOVars.s_state), beyond.GetInt(ZDOVars.s_state)));
             ann.MoveTo(new Vector3(0f, Ground, -20f));
             Loader.RunSeconds(0.4f);
             Assert.Equal(0, watched.GetInt(ZDOVars.s_state));
