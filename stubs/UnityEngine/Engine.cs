@@ -135,7 +135,10 @@ namespace UnityEngine
             if (target is GameObject gameObject)
             {
                 foreach (var child in gameObject.transform.children.ToArray()) DestroyNow(child.gameObject);
-                foreach (var component in gameObject.components.ToArray()) Retire(component);
+                // As in Unity, each component's OnDestroy still reaches its siblings: all are told before any is marked destroyed.
+                var components = gameObject.components.ToArray();
+                foreach (var component in components) SendOnDestroy(component);
+                foreach (var component in components) component.destroyed = true;
                 gameObject.transform.parent?.children.Remove(gameObject.transform);
                 gameObject.destroyed = true;
                 objects.Remove(gameObject);
@@ -143,16 +146,16 @@ namespace UnityEngine
             else if (target is Component component)
             {
                 if (component is Transform) return;
-                Retire(component);
+                SendOnDestroy(component);
+                component.destroyed = true;
                 component.gameObject.components.Remove(component);
             }
             else target.destroyed = true;
         }
 
-        private static void Retire(Component component)
+        private static void SendOnDestroy(Component component)
         {
             if (component is MonoBehaviour behaviour && behaviour.awoken) Send(behaviour, "OnDestroy");
-            component.destroyed = true;
         }
 
         // Instantiate: copies the hierarchy, creates each component anew and copies its serialized fields (public or

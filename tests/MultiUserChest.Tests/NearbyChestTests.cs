@@ -105,6 +105,11 @@ namespace MultiUserChest.Tests
             Assert.StartsWith("Wood:50@0,0 Stone:1@1,0", Contents(near.GetInventory()));
             Assert.Equal("Resin:1@0,0", Contents(other.GetInventory()));
             Assert.Equal("Wood:10@0,0", Contents(far.GetInventory()));
+
+            var known = (HashSet<Container>)AccessTools.Field(typeof(Plugin).Assembly.GetType("MultiUserChest.NearbyStorage"), "Containers").GetValue(null);
+            UnityEngine.Object.Destroy(other.gameObject);
+            Loader.RunFrames(1);
+            Assert.DoesNotContain(known, chest => !chest);
         }
 
         [Fact]
