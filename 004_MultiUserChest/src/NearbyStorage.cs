@@ -174,8 +174,8 @@ namespace MultiUserChest
             byte[] request = package.GetArray(); string id = package.ReadString();
             string key = sender + ":" + id;
             // A resent request gets the cached response, or is forwarded to the owner again while
-            // the owner hasn't answered.
-            if (Broker.TryGetValue(key, out BrokerRequest previous))
+            // the owner hasn't answered and is still here; one whose owner has left is checked anew.
+            if (Broker.TryGetValue(key, out BrokerRequest previous) && (previous.Response != null || previous.Owner == ZNet.GetUID() || ZNet.instance.GetPeer(previous.Owner) != null))
             {
                 if (previous.Response != null) Send(sender, ReplyRpc, new(previous.Response));
                 else Send(previous.Owner, OwnerRpc, new(previous.Request));

@@ -359,6 +359,14 @@ namespace MultiUserChest.Tests
             ack.Write("r3");
             client.Send("MUC_NearbyAck_080", ack);
             Assert.Equal(key, owner.Last("MUC_NearbyOwnerAck_080").ReadString());
+
+            var resent = Deposit("r4", foreign, 5);
+            client.Send("MUC_NearbyRequest_080", resent);
+            ZNet.instance.Disconnect(ZNet.instance.GetPeer(300L));
+            foreign.m_nview.GetZDO().SetOwner(ZNet.GetUID());
+            client.Send("MUC_NearbyRequest_080", new ZPackage(resent.GetArray()));
+            Assert.Equal("r4:True:none", Reply(client.Last(ReplyRpc)));
+            Assert.Equal("Wood:6@0,0", Contents(foreign.GetInventory()));
         }
     }
 }
