@@ -42,11 +42,19 @@ public class GetOffMyLawnPlugin : BaseUnityPlugin
         try
         {
             _harmony.PatchAll(typeof(OwnershipHold.SetOwnerGuard));
-            _harmony.PatchAll(typeof(SpawnGuard));
         }
         catch (Exception ex)
         {
             Log.Warn($"could not patch ZDO.SetOwner ({ex.GetType().Name}: {ex.Message}) - running without the ownership guard; a small share of corrections may be lost to the vanilla ownership sweep.");
+        }
+
+        try
+        {
+            _harmony.PatchAll(typeof(SpawnGuard));
+        }
+        catch (Exception ex)
+        {
+            Log.Warn($"could not patch ZDOMan.RPC_ZDOData ({ex.GetType().Name}: {ex.Message}) - running without the spawn guard; creatures that clients spawn inside wards are not removed at once.");
         }
 
         // Created even when patching failed, so the enforcer ticks either way.
