@@ -155,18 +155,18 @@ namespace GetOffMyLawn
         { if (mappedScene == ZNetScene.instance) return;
           mappedScene = ZNetScene.instance; hiddenKey = null; tierKeys.Clear();
           if (!mappedScene) return;
-          int brotherOrder = -1;
+          int tier7Order = -1;
           foreach (GameObject go in mappedScene.m_prefabs)
           { Character c = go.GetComponent<Character>(); if (!c || !c.IsBoss()) continue;
             // Tiers 1 to 7 are matched to known defeat keys. The boss order of tier 7 is used to
             // find the next-ordered boss whose key is not in the list.
-            for (int i=1;i<Rules.Keys.Length;i++) if (c.m_defeatSetGlobalKey==Rules.Keys[i]) { tierKeys[i]=c.m_defeatSetGlobalKey; if (i==7) brotherOrder=c.BossOrder(); } }
-          if (brotherOrder < 0) return;
+            for (int i=1;i<Rules.Keys.Length;i++) if (c.m_defeatSetGlobalKey==Rules.Keys[i]) { tierKeys[i]=c.m_defeatSetGlobalKey; if (i==7) tier7Order=c.BossOrder(); } }
+          if (tier7Order < 0) return;
           int next = int.MaxValue;
           foreach (GameObject go in mappedScene.m_prefabs)
           { Character c=go.GetComponent<Character>(); if (!c || !c.IsBoss() || string.IsNullOrEmpty(c.m_defeatSetGlobalKey) || Array.IndexOf(Rules.Keys, c.m_defeatSetGlobalKey)>=0) continue;
             // The boss with the lowest order above tier 7 becomes tier 8.
-            if (c.BossOrder()>brotherOrder && c.BossOrder()<next) { next=c.BossOrder(); hiddenKey=c.m_defeatSetGlobalKey; } }
+            if (c.BossOrder()>tier7Order && c.BossOrder()<next) { next=c.BossOrder(); hiddenKey=c.m_defeatSetGlobalKey; } }
           if (hiddenKey != null) tierKeys[8] = hiddenKey; }
         internal static string Prefab(GameObject go) { return Utils.GetPrefabName(go); }
         internal int Tier(Character c) { return Rules.Map((int)c.GetFaction(), Prefab(c.gameObject)); }
@@ -269,14 +269,14 @@ namespace GetOffMyLawn
           { m.NextPlan=Time.time+1.25f; if(!m.HasDestination||Protected(m.Destination,margin)||!RouteClear(position,new[]{m.Destination},margin,inside)) m.HasDestination=Plan(ai,c,m,retreating,inside,margin); }
           // Moving is set around Hooks.Move so that AvoidStep, when called from inside the move,
           // only flags Blocked and does not discard the destination.
-          m.Moving=true; m.Blocked=false; try { if (m.HasDestination) { Hooks.Move(ai,dt,m.Destination,1,retreating?true:inside); Mark(ai,retreating?(m.Blocked?5:4):(inside?3:2)); } else
+          m.Moving=true; m.Blocked=false; try { if (m.HasDestination) { Hooks.Move(ai,dt,m.Destination,1,retreating||inside); Mark(ai,retreating?(m.Blocked?5:4):(inside?3:2)); } else
             { c.StopMovement(); Mark(ai,retreating?5:(inside?3:2)); } }
           finally { m.Moving=false; } return true; }
         private bool CombatRoute(MonsterAI ai,Character c,Character target,Mind m,float dt,float margin) { Vector3 from=c.transform.position,goal=target.transform.position; if (m.CombatTarget!=target) { m.CombatTarget=target; m.CombatDetour=false; m.CombatRoute.Clear(); m.NextCombatPlan=0; }
             // If the native path is clear, the detour ends and the native AI chases. A straight
             // clear line also keeps native control unless a detour or avoid step is already
             // pending.
-            if (Time.time>=m.NextCombatPlan) { m.NextCombatPlan=Time.time+1.25f; var candidates=new List<Vector3>(); if (NativeLeg(ai,c,from,goal,margin,candidates)) { m.CombatDetour=false; m.CombatRoute.Clear(); m.HasDestination=false; m.PendingAvoid=false; return false; } if (!m.CombatDetour&&!m.PendingAvoid&&SegmentClear(from,goal,margin)) return false; m.CombatDetour=true;
+            if (Time.time>=m.NextCombatPlan) { m.NextCombatPlan=Time.time+1.25f; var path=new List<Vector3>(); if (NativeLeg(ai,c,from,goal,margin,path)) { m.CombatDetour=false; m.CombatRoute.Clear(); m.HasDestination=false; m.PendingAvoid=false; return false; } if (!m.CombatDetour&&!m.PendingAvoid&&SegmentClear(from,goal,margin)) return false; m.CombatDetour=true;
               // Goal/path replanning is separated from the footstep. A still-clear remainder is not recalculated.
               if (m.CombatRoute.Count==0||m.Blocked||Vector3.Distance(goal,m.CombatGoal)>4||!RouteClear(from,m.CombatRoute,margin,false)) { m.CombatRoute=PlanCombat(ai,c,goal,margin); m.CombatGoal=goal; } }
             if (!m.CombatDetour) return false;
@@ -322,7 +322,7 @@ namespace GetOffMyLawn
           // The distance per attempt is max(20, RetreatDistance) when retreating, 25 m when
           // inside, and 10 m otherwise. With the default of 45, candidates lie 45 m out at
           // ±0/35/70/110/150/180 degrees.
-          foreach(float angle in angles){float name=angle;float distance=retreat?Mathf.Max(20,RetreatDistance):(inside?25:10);Vector3 candidate=from+Quaternion.Euler(0,name,0)*away*distance;float h;
+          foreach(float angle in angles){float distance=retreat?Mathf.Max(20,RetreatDistance):(inside?25:10);Vector3 candidate=from+Quaternion.Euler(0,angle,0)*away*distance;float h;
             if(!c.IsFlying()){if(!Heightmap.GetHeight(candidate,out h))continue;candidate.y=h;if(ai.m_avoidWater&&h<30)continue;if(ai.m_avoidLavaFlee&&ZoneSystem.instance&&ZoneSystem.instance.IsLava(candidate,false))continue;}else candidate.y=from.y;
             if(Protected(candidate,margin))continue;scratch.Clear();
             if(c.IsFlying()||c.IsSwimming())scratch.Add(candidate);else if(!Pathfinding.instance||!Pathfinding.instance.GetPath(from,candidate,scratch,ai.m_pathAgentType,false,true,false)||scratch.Count==0)continue;
@@ -330,8 +330,8 @@ namespace GetOffMyLawn
             // A retreat candidate scores its area clearance plus its distance from the threat.
             // Otherwise the score is clearance plus up to 10 for pointing away. For example, 8 m
             // clearance at 35 degrees scores 8 + cos(35°)·10 ≈ 16.2.
-            float clearance=Clearance(candidate)+(retreat?Vector3.Distance(candidate,mind.Threat):Vector3.Dot((candidate-from).normalized,away)*10);
-            if(clearance>best){best=clearance;mind.Destination=candidate;found=true;} }
+            float score=Clearance(candidate)+(retreat?Vector3.Distance(candidate,mind.Threat):Vector3.Dot((candidate-from).normalized,away)*10);
+            if(score>best){best=score;mind.Destination=candidate;found=true;} }
           return found; }
         internal void AvoidStep(MonsterAI ai)
         { Mind m=GetMind(ai); m.Blocked=true; if(!m.Moving){m.HasDestination=false;m.PendingAvoid=true;m.NextPlan=0;} Mark(ai,m.RetreatUntil>Now?5:2); }
@@ -430,8 +430,8 @@ namespace GetOffMyLawn
           if (windowStyle==null) { // High-contrast dark panel.
             windowTexture=new Texture2D(1,1); windowTexture.SetPixel(0,0,new Color(.09f,.09f,.09f,1)); windowTexture.Apply(); windowStyle=new GUIStyle(GUI.skin.window);
             windowStyle.normal.background=windowTexture; windowStyle.onNormal.background=windowTexture; windowStyle.hover.background=windowTexture; windowStyle.onHover.background=windowTexture; windowStyle.active.background=windowTexture; windowStyle.onActive.background=windowTexture; windowStyle.focused.background=windowTexture; windowStyle.onFocused.background=windowTexture; }
-          window.width=(float)Mathf.Min(900,Screen.width-30);
-          window.height=(float)Mathf.Min(520,Screen.height-40); window.x=Mathf.Clamp(window.x,0,Mathf.Max(0,Screen.width-window.width)); window.y=Mathf.Clamp(window.y,0,Mathf.Max(0,Screen.height-window.height));
+          window.width=Mathf.Min(900,Screen.width-30);
+          window.height=Mathf.Min(520,Screen.height-40); window.x=Mathf.Clamp(window.x,0,Mathf.Max(0,Screen.width-window.width)); window.y=Mathf.Clamp(window.y,0,Mathf.Max(0,Screen.height-window.height));
           window=GUI.Window(187541,window,DebugWindow,"Get Off My Lawn",windowStyle); }
         private void DebugWindow(int id)
         { GUILayout.Label("Behavior: "+(Active?"enabled":"disabled")+"   Config: "+(session!=null&&session.IsServer()?"host":(received?"server":"waiting"))+"   Radius: "+RadiusMultiplier.ToString("F2")+"x   Boss mappings: "+tierKeys.Count+"/8");
