@@ -40,15 +40,7 @@ namespace GetOffMyLawn
 		/// RecordBounce writes it, EscalationDue reads it, Despawn removes a creature's entry and
 		/// PruneBounceRecords drops expired windows.
 		/// </summary>
-		private readonly Dictionary<
-			ZDOID,
-			BounceRecord
-		>
-			_bounces
-				=
-				new Dictionary
-					<ZDOID, BounceRecord
-					>();
+		private readonly Dictionary<ZDOID, BounceRecord> _bounces = new Dictionary<ZDOID, BounceRecord>();
 
 		/// <summary>
 		/// Scratch list of expired ids that are removed in a second pass, because a Dictionary
@@ -60,21 +52,9 @@ namespace GetOffMyLawn
 		/// <summary>
 		/// Built from ExcludedFactions by RefreshFilters and rebuilt only when that text changes.
 		/// </summary>
-		private readonly HashSet<
-			Character.Faction
-		>
-			_excludedFactions
-				=
-				new HashSet
-					<Character.Faction
-					>();
+		private readonly HashSet<Character.Faction> _excludedFactions = new HashSet<Character.Faction>();
 
-		private readonly PrefabNameFilter
-			_excludedPrefabs
-				=
-				new PrefabNameFilter(
-					"ExcludedPrefabs"
-				);
+		private readonly PrefabNameFilter _excludedPrefabs = new PrefabNameFilter("ExcludedPrefabs");
 
 		/// <summary>
 		/// The ExcludedFactions text the set was last built from. It starts null, so the first
@@ -88,23 +68,13 @@ namespace GetOffMyLawn
 		/// </summary>
 		private float _pruneTimer;
 
-		public int Bounced
-		{
-			get;
-
-			private set;
-		}
+		public int Bounced { get; private set; }
 
 		/// <summary>
 		/// Counts every removal Process makes: Despawn mode, escalation and a failed exit search
 		/// alike. Removals at spawn time go to SpawnsPrevented instead.
 		/// </summary>
-		public int Despawned
-		{
-			get;
-
-			private set;
-		}
+		public int Despawned { get; private set; }
 
 		/// <summary>
 		/// Zeroes the totals but keeps bounce history, so escalation carries across a counter
@@ -191,12 +161,7 @@ namespace GetOffMyLawn
 		}
 
 		/// <summary>How many creatures were removed the moment they spawned inside an active ward (<see cref="GomlConfig.NoSpawnInsideWards" />).</summary>
-		public int SpawnsPrevented
-		{
-			get;
-
-			private set;
-		}
+		public int SpawnsPrevented { get; private set; }
 
 		/// <summary>Removes a freshly spawned creature that stands inside an active ward and passes <see cref="ShouldBlock" />, flashing that ward's shield. Returns whether it was removed.</summary>
 		public bool TryPreventSpawn(ZDO zdo, List<WardZone> wards, PrefabCatalog catalog, float now, WardShield shield)
@@ -289,7 +254,7 @@ namespace GetOffMyLawn
 			// Within 0.05 m of the centre (0.0025 is 0.05 squared) there is no usable direction,
 			// so a random angle is taken. Otherwise Atan2, converted to degrees, gives the outward
 			// angle.
-			float angle = dx * dx + dz * dz < 0.0025f ? Random.Range(0f, 360f) : Mathf.Atan2(dz, dx) * 57.29578f;
+			float angle = dx * dx + dz * dz < 0.0025f ? Random.Range(0f, 360f) : Mathf.Atan2(dz, dx) * Mathf.Rad2Deg;
 			// Example: RadiusBonus 0 and BounceMargin 2 put candidates 2 m beyond the radius,
 			// which is 34 m out for a 32 m ward.
 			float reach = GomlConfig.RadiusBonus.Value + GomlConfig.BounceMargin.Value;
@@ -310,7 +275,7 @@ namespace GetOffMyLawn
 				{
 					break; // beyond a half-turn either way nothing will score better
 				}
-				float radians = candidateAngle * 0.017453292f;
+				float radians = candidateAngle * Mathf.Deg2Rad;
 				float distance = ward.Radius + reach;
 				Vector3 point = new Vector3(ward.Center.x + Mathf.Cos(radians) * distance, from.y, ward.Center.z + Mathf.Sin(radians) * distance);
 				// The candidate may lie inside a neighbouring ward. EscapeOtherWards moves it, so
@@ -575,12 +540,7 @@ namespace GetOffMyLawn
 			}
 			_excludedFactionsRaw = raw;
 			_excludedFactions.Clear();
-			string[] parts = raw.Split(
-				new char[]
-				{
-					','
-				}
-			);
+			string[] parts = raw.Split(',');
 			for (int i = 0; i < parts.Length; i++)
 			{
 				string part = parts[i].Trim();

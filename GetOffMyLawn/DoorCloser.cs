@@ -15,49 +15,19 @@ namespace GetOffMyLawn
 	internal sealed class DoorCloser
 	{
 		/// <summary>When each door was first seen open.</summary>
-		private readonly Dictionary
-			<ZDOID, float>
-			_openSince
-				=
-				new Dictionary
-					<ZDOID, float
-					>();
+		private readonly Dictionary<ZDOID, float> _openSince = new Dictionary<ZDOID, float>();
 
 		/// <summary>
 		/// Ids of doors still open and eligible this scan. Doors skipped as held or excluded are
 		/// not added, so their timers are dropped as well.
 		/// </summary>
-		private readonly HashSet<
-			ZDOID
-		>
-			_seen
-				=
-				new HashSet<
-					ZDOID
-				>();
+		private readonly HashSet<ZDOID> _seen = new HashSet<ZDOID>();
 
-		private readonly List<
-			ZDOID
-		>
-			_prune
-				=
-				new List<
-					ZDOID
-				>();
+		private readonly List<ZDOID> _prune = new List<ZDOID>();
 
-		private readonly PrefabNameFilter
-			_excluded
-				=
-				new PrefabNameFilter(
-					"ExcludedDoorPrefabs"
-				);
+		private readonly PrefabNameFilter _excluded = new PrefabNameFilter("ExcludedDoorPrefabs");
 
-		public int Closed
-		{
-			get;
-
-			private set;
-		}
+		public int Closed { get; private set; }
 
 		public void ResetCounters()
 		{
@@ -117,11 +87,9 @@ namespace GetOffMyLawn
 					}
 					Close(zdo, now, handBack);
 					_openSince.Remove(id);
-					string name;
-					PrefabCatalog.Entry info;
 					Closed++;
 					// When the catalog has no entry, the prefab's hash number is logged instead.
-					name = catalog.TryGet(zdo.GetPrefab(), out info) ? info.Name : zdo.GetPrefab().ToString();
+					string name = catalog.TryGet(zdo.GetPrefab(), out PrefabCatalog.Entry info) ? info.Name : zdo.GetPrefab().ToString();
 					Log.Info(string.Format("auto-closed {0} at ({1:0.#}, {2:0.#}, {3:0.#}) after {4:0}s open.", name, position.x, position.y, position.z, now - openedAt));
 				}
 			}

@@ -150,6 +150,8 @@ namespace UnityEngine
         public static int CeilToInt(float value) { return (int)Math.Ceiling(value); }
         public static int FloorToInt(float value) { return (int)Math.Floor(value); }
         public const float PI = MathF.PI;
+        public const float Deg2Rad = 0.017453292f;
+        public const float Rad2Deg = 57.29578f;
         public static float Sqrt(float value) { return MathF.Sqrt(value); }
         public static float Sin(float value) { return MathF.Sin(value); }
         public static float Cos(float value) { return MathF.Cos(value); }
