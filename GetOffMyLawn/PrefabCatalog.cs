@@ -6,6 +6,7 @@
  * setting text changes. Classify checks components in a fixed order, so a prefab that fits several
  * roles gets the first one that matches.
  */
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -64,7 +65,7 @@ internal sealed class PrefabCatalog
     /// <summary>
     /// Compares case-insensitively, so a setting need not match the case of the prefab name.
     /// </summary>
-    private readonly Dictionary<string, int> _hashByName = new Dictionary<string, int>(global::System.StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, int> _hashByName = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Starts at 0 and becomes 1 on the first Build, while PrefabNameFilter starts at -1, so a
@@ -104,9 +105,9 @@ internal sealed class PrefabCatalog
                 continue;
             }
 
-            int hash = StringExtensionMethods.GetStableHashCode(prefab!.name);
+            int hash = prefab.name.GetStableHashCode();
             _entries[hash] = entry;
-            _hashByName[prefab!.name] = hash;
+            _hashByName[prefab.name] = hash;
             switch (entry.Kind)
             {
                 case Kind.Ward:
@@ -241,7 +242,7 @@ internal sealed class PrefabNameFilter
         string raw = configured ?? "";
         // Example: an unchanged setting against an unchanged catalog returns here, while an edit
         // to the setting or a catalog rebuild falls through.
-        if (_generation == catalog.Generation && string.Equals(raw, _raw, global::System.StringComparison.Ordinal))
+        if (_generation == catalog.Generation && string.Equals(raw, _raw, StringComparison.Ordinal))
         {
             return;
         }
@@ -267,7 +268,7 @@ internal sealed class PrefabNameFilter
             }
             else
             {
-                _hashes.Add(StringExtensionMethods.GetStableHashCode(name));
+                _hashes.Add(name.GetStableHashCode());
                 // The warning repeats each time the filter resolves again after a setting change
                 // or a catalog rebuild.
                 Log.Warn($"{_settingName}: no ward, door or creature prefab named '{name}' is known to this world - kept as an exact-name match only.");
