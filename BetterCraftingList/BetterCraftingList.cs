@@ -54,15 +54,15 @@ namespace BetterCraftingList
         // Minimal IL keeps row selection compatible with RecipeData/RecipeDataPair without compiling game classes.
         private static Func<Recipe, ItemDrop.ItemData, GameObject, bool, object> CreatePairFactory()
         {
-            var owner = AccessTools.Inner(typeof(InventoryGui), "RecipeDataPair");
+            var pairType = AccessTools.Inner(typeof(InventoryGui), "RecipeDataPair");
             var parameters = new[] { typeof(Recipe), typeof(ItemDrop.ItemData), typeof(GameObject), typeof(bool) };
-            var constructor = AccessTools.Constructor(owner, parameters);
+            var constructor = AccessTools.Constructor(pairType, parameters);
             var method = new DynamicMethod("CreateRecipePair", typeof(object), parameters, typeof(RecipeRows), true);
             var il = method.GetILGenerator();
             for (var i = 0; i < parameters.Length; i++)
                 il.Emit(OpCodes.Ldarg, (short)i);
             il.Emit(OpCodes.Newobj, constructor);
-            il.Emit(OpCodes.Box, owner);
+            il.Emit(OpCodes.Box, pairType);
             il.Emit(OpCodes.Ret);
             return (Func<Recipe, ItemDrop.ItemData, GameObject, bool, object>)method.CreateDelegate(typeof(Func<Recipe, ItemDrop.ItemData, GameObject, bool, object>));
         }
@@ -191,20 +191,20 @@ namespace BetterCraftingList
             var list = owner.m_recipeListRoot;
             var viewport = scroll.viewport != null ? scroll.viewport : (RectTransform)scroll.transform;
             viewport.GetWorldCorners(corners);
-            var top = list.InverseTransformPoint(corners[0]).y - owner.m_recipeListSpace;
-            var bottom = list.InverseTransformPoint(corners[1]).y + owner.m_recipeListSpace;
+            var bottom = list.InverseTransformPoint(corners[0]).y - owner.m_recipeListSpace;
+            var top = list.InverseTransformPoint(corners[1]).y + owner.m_recipeListSpace;
             foreach (var row in active)
             {
                 var y = row.rect.anchoredPosition.y;
-                if (y + row.rect.rect.yMax < top || y + row.rect.rect.yMin > bottom)
+                if (y + row.rect.rect.yMax < bottom || y + row.rect.rect.yMin > top)
                     ReturnView(row);
             }
             // Limit how many new views are instantiated per frame.
-            var paintsLeft = 4;
+            var newViewsLeft = 4;
             foreach (var row in active)
             {
                 var y = row.rect.anchoredPosition.y;
-                if (y + row.rect.rect.yMax < top || y + row.rect.rect.yMin > bottom)
+                if (y + row.rect.rect.yMax < bottom || y + row.rect.rect.yMin > top)
                     continue;
                 if (row.view == null)
                 {
@@ -212,9 +212,9 @@ namespace BetterCraftingList
                         row.view = spareViews.Pop();
                     else
                     {
-                        if (paintsLeft == 0)
+                        if (newViewsLeft == 0)
                             continue;
-                        paintsLeft--;
+                        newViewsLeft--;
                         row.view = CreateView();
                     }
                     row.view.row = row;

@@ -281,8 +281,7 @@ public sealed class Plugin : BaseUnityPlugin {
 			localized = Localization.instance != null ? Localization.instance.Localize(name) : name;
 			instance.localizedNames[name] = localized;
 		}
-		name = localized;
-		return name.IndexOf(instance.query, StringComparison.OrdinalIgnoreCase) >= 0;
+		return localized.IndexOf(instance.query, StringComparison.OrdinalIgnoreCase) >= 0;
 	}
 
 	private static bool Editing() => instance != null && instance.search != null && (instance.search.isFocused || instance.suppressFrame >= Time.frameCount);
