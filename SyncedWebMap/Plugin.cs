@@ -90,11 +90,11 @@ namespace SyncedWebMap
         }
         void SendExplorationSettings(ZRpc rpc)
         {
-            Send(rpc, Wire.Message(10, w => { w.Write(serverRadius); w.Write(serverPlayerRadius); }));
+            Send(rpc, Wire.Message(Wire.ExplorationSettings, w => { w.Write(serverRadius); w.Write(serverPlayerRadius); }));
         }
         void ServerTick(ZNet net)
         {
-            if (serverUpdatesPerSecond != (mapUpdatesPerSecond.Value == 0 ? 4 : mapUpdatesPerSecond.Value)) { serverUpdatesPerSecond = mapUpdatesPerSecond.Value == 0 ? 4 : mapUpdatesPerSecond.Value; nextWeb = 0f; foreach (Peer p in peers.Values) if (p.Welcomed) Send(p.Net.m_rpc, Wire.Message(9, w => w.Write(serverUpdatesPerSecond))); }
+            if (serverUpdatesPerSecond != (mapUpdatesPerSecond.Value == 0 ? 4 : mapUpdatesPerSecond.Value)) { serverUpdatesPerSecond = mapUpdatesPerSecond.Value == 0 ? 4 : mapUpdatesPerSecond.Value; nextWeb = 0f; foreach (Peer p in peers.Values) if (p.Welcomed) Send(p.Net.m_rpc, Wire.Message(Wire.Settings, w => w.Write(serverUpdatesPerSecond))); }
             if (serverRadius != boatRadius.Value || serverPlayerRadius != playerRadius.Value) { serverRadius = boatRadius.Value; serverPlayerRadius = playerRadius.Value; foreach (Peer p in peers.Values) if (p.Welcomed) SendExplorationSettings(p.Net.m_rpc); }
             if (pinSaveDirty) { Save(); pinSaveDirty = false; }
             foreach (ZNetPeer netPeer in net.GetPeers())
@@ -112,7 +112,7 @@ namespace SyncedWebMap
                 if (!peer.Welcomed) continue;
                 for (int i = 0; i < 4 && peer.Pages.Count > 0; i++) { int page = peer.Pages.First(); peer.Pages.Remove(page); Send(rpc, Wire.PageMessage(serverState, page)); }
                 for (int i = 0; i < 8 && peer.Pins.Count > 0; i++) { string id = peer.Pins.Keys.First(); MapPin pin = peer.Pins[id]; peer.Pins.Remove(id); Send(rpc, Wire.PinMessage(pin)); }
-                if (!peer.ReadySent && peer.Pages.Count == 0 && peer.Pins.Count == 0) { Send(rpc, Wire.Message(5, w => { })); peer.ReadySent = true; }
+                if (!peer.ReadySent && peer.Pages.Count == 0 && peer.Pins.Count == 0) { Send(rpc, Wire.Message(Wire.Ready, w => { })); peer.ReadySent = true; }
             }
             float now = Time.realtimeSinceStartup; if (now >= nextSave) { nextSave = now + 30f; Save(); }
             if (web != null && now >= nextWeb)
@@ -131,23 +131,23 @@ namespace SyncedWebMap
             using (BinaryReader r = new BinaryReader(new MemoryStream(pkg.GetArray())))
             {
                 byte type = r.ReadByte();
-                if (type == 1)
+                if (type == Wire.Hello)
                 {
                     int protocol = r.ReadInt32(), size = r.ReadInt32(); float pixel = r.ReadSingle();
                     if (protocol != 1 || size != serverState.Size || pixel != serverState.PixelSize) { Logger.LogWarning("Map protocol/dimensions mismatch for a client."); return; }
                     if (peer.Welcomed) return;
                     peer.Welcomed = true;
-                    Send(rpc, Wire.Message(2, w => { w.Write(serverWorld); w.Write(serverState.Size); w.Write(serverState.PixelSize); w.Write(serverRadius); }));
-                    Send(rpc, Wire.Message(9, w => w.Write(serverUpdatesPerSecond)));
+                    Send(rpc, Wire.Message(Wire.Welcome, w => { w.Write(serverWorld); w.Write(serverState.Size); w.Write(serverState.PixelSize); w.Write(serverRadius); }));
+                    Send(rpc, Wire.Message(Wire.Settings, w => w.Write(serverUpdatesPerSecond)));
                     SendExplorationSettings(rpc);
                     for (int i = 0; i < serverState.PageCount; i++) peer.Pages.Add(i);
                     foreach (MapPin pin in serverState.Pins.Values) peer.Pins[pin.Id] = pin;
                     return;
                 }
                 if (!peer.Welcomed) return;
-                if (type == 8)
+                if (type == Wire.ChatMessage)
                 { int chatType = r.ReadInt32(); string text = r.ReadString(); if (text.Length > 512 || r.BaseStream.Position != r.BaseStream.Length) return; CaptureChat(peer.Net.m_uid, chatType, text); }
-                else if (type == 7)
+                else if (type == Wire.PlayerStats)
                 {
                     if (pkg.Size() < 13 || pkg.Size() > 100) return;
                     float health = r.ReadSingle(), maxHealth = r.ReadSingle(), armor = r.ReadSingle();
@@ -161,9 +161,9 @@ namespace SyncedWebMap
                     if (r.BaseStream.Position != r.BaseStream.Length) return;
                     peer.Stats = stats;
                 }
-                else if (type == 3)
+                else if (type == Wire.Exploration)
                 {
-                    int page = r.ReadInt32(), length = r.ReadInt32(); if (length < 0 || length > 1024) return;
+                    int page = r.ReadInt32(), length = r.ReadInt32(); if (length < 0 || length > MapState.PageBytes) return;
                     if (serverState.Merge(page, r.ReadBytes(length)))
                     {
                         savingDirty = true;
@@ -171,7 +171,7 @@ namespace SyncedWebMap
                         if (renderer != null) renderer.DirtyPage(page);
                     }
                 }
-                else if (type == 4)
+                else if (type == Wire.Pin)
                 {
                     MapPin incoming = Wire.ReadPin(r), resolved;
                     if (serverState.Put(incoming, out resolved))
@@ -182,7 +182,7 @@ namespace SyncedWebMap
                     else if (resolved != null) peer.Pins[resolved.Id] = resolved;
                     else { incoming.Deleted = true; incoming.Revision = 0L; peer.Pins[incoming.Id] = incoming; }
                 }
-                else if (type == 6)
+                else if (type == Wire.Ping)
                 {
                     float x = r.ReadSingle(), z = r.ReadSingle();
                     if (!MapState.Finite(x) || !MapState.Finite(z) || Math.Abs(x) > 30000f || Math.Abs(z) > 30000f) return;
@@ -198,13 +198,13 @@ namespace SyncedWebMap
             ZNetPeer server = net.GetServerPeer(); if (server == null || !server.IsReady()) return;
             if (connection != server.m_rpc) { ClearClient(); connection = server.m_rpc; connection.Register<ZPackage>(RpcName, (rpc, pkg) => Guard(() => ReceiveClient(rpc, pkg))); }
             float now = Time.realtimeSinceStartup;
-            if (!welcomed) { if (now >= nextHello) { nextHello = now + 2f; Send(connection, Wire.Message(1, w => { w.Write(1); w.Write((int)SizeField.GetValue(loadedMap)); w.Write((float)PixelField.GetValue(loadedMap)); })); } return; }
-            if (now >= nextStats) { nextStats = now + 1f / (mapUpdatesPerSecond.Value == 0 ? serverUpdatesPerSecond : mapUpdatesPerSecond.Value); var player = Player.m_localPlayer; Send(connection, Wire.Message(7, w => { w.Write(player.GetHealth()); w.Write(player.GetMaxHealth()); w.Write(player.GetBodyArmor()); var boat = Ship.GetLocalShip(); var boatView = boat != null ? boat.GetComponent<ZNetView>() : null; bool hasBoat = boatView != null && boatView.IsValid(); w.Write(hasBoat ? boatView.GetZDO().m_uid.ToString() : ""); w.Write(hasBoat ? boat.transform.position.x : 0f); w.Write(hasBoat ? boat.transform.position.z : 0f); w.Write(hasBoat ? boat.transform.eulerAngles.y : 0f); })); }
+            if (!welcomed) { if (now >= nextHello) { nextHello = now + 2f; Send(connection, Wire.Message(Wire.Hello, w => { w.Write(1); w.Write((int)SizeField.GetValue(loadedMap)); w.Write((float)PixelField.GetValue(loadedMap)); })); } return; }
+            if (now >= nextStats) { nextStats = now + 1f / (mapUpdatesPerSecond.Value == 0 ? serverUpdatesPerSecond : mapUpdatesPerSecond.Value); var player = Player.m_localPlayer; Send(connection, Wire.Message(Wire.PlayerStats, w => { w.Write(player.GetHealth()); w.Write(player.GetMaxHealth()); w.Write(player.GetBodyArmor()); var boat = Ship.GetLocalShip(); var boatView = boat != null ? boat.GetComponent<ZNetView>() : null; bool hasBoat = boatView != null && boatView.IsValid(); w.Write(hasBoat ? boatView.GetZDO().m_uid.ToString() : ""); w.Write(hasBoat ? boat.transform.position.x : 0f); w.Write(hasBoat ? boat.transform.position.z : 0f); w.Write(hasBoat ? boat.transform.eulerAngles.y : 0f); })); }
             bool changed = false;
             for (int i = 0; i < 2 && incomingPages.Count > 0; i++)
             {
                 int page = incomingPages.Keys.First(); byte[] bits = incomingPages[page]; incomingPages.Remove(page);
-                clientState.Merge(page, bits); int first = page * 1024 * 8;
+                clientState.Merge(page, bits); int first = page * MapState.PageBytes * 8;
                 for (int bit = 0; bit < bits.Length * 8; bit++) if ((bits[bit / 8] & (1 << (bit % 8))) != 0) { int n = first + bit; changed |= ExplorePixel(loadedMap, n % clientState.Size, n / clientState.Size); }
             }
             if (changed) ((Texture2D)FogField.GetValue(loadedMap)).Apply();
@@ -214,7 +214,7 @@ namespace SyncedWebMap
             var explored = (BitArray)ExploredField.GetValue(loadedMap); var others = (BitArray)OthersField.GetValue(loadedMap);
             for (int i = 0; i < 2; i++)
             {
-                int page = scanPage++ % clientState.PageCount; byte[] data = clientState.Page(page); bool pageChanged = false; int first = page * 1024 * 8;
+                int page = scanPage++ % clientState.PageCount; byte[] data = clientState.Page(page); bool pageChanged = false; int first = page * MapState.PageBytes * 8;
                 for (int bit = 0; bit < data.Length * 8; bit++) if (explored[first + bit] || others[first + bit]) { byte old = data[bit / 8]; data[bit / 8] |= (byte)(1 << (bit % 8)); pageChanged |= old != data[bit / 8]; }
                 if (pageChanged) { clientState.Merge(page, data); outgoingPages.Add(page); }
             }
@@ -227,7 +227,7 @@ namespace SyncedWebMap
             using (BinaryReader r = new BinaryReader(new MemoryStream(pkg.GetArray())))
             {
                 byte type = r.ReadByte();
-                if (type == 2)
+                if (type == Wire.Welcome)
                 {
                     long world = r.ReadInt64(); int size = r.ReadInt32(); float pixel = r.ReadSingle(); float radius = r.ReadSingle();
                     if (world != ZNet.instance.GetWorldUID() || size != (int)SizeField.GetValue(loadedMap) || pixel != (float)PixelField.GetValue(loadedMap) || !MapState.Finite(radius) || radius < 100f || radius > 1000f) return;
@@ -235,21 +235,21 @@ namespace SyncedWebMap
                     clientState = new MapState(size, pixel); serverRadius = radius; serverPlayerRadius = 0f; welcomed = true;
                 }
                 else if (!welcomed) return;
-                else if (type == 9)
+                else if (type == Wire.Settings)
                 {
                     int rate = r.ReadInt32();
                     if (rate < 1 || rate > 30 || r.BaseStream.Position != r.BaseStream.Length) return;
                     serverUpdatesPerSecond = rate; nextStats = 0f;
                 }
-                else if (type == 10)
+                else if (type == Wire.ExplorationSettings)
                 {
                     float boat = r.ReadSingle(), player = r.ReadSingle();
                     if (!MapState.Finite(boat) || boat < 100f || boat > 1000f || !MapState.Finite(player) || player < 0f || player > 1000f || r.BaseStream.Position != r.BaseStream.Length) return;
                     serverRadius = boat; serverPlayerRadius = player;
                 }
-                else if (type == 5) readyReceived = true;
-                else if (type == 3) { int page = r.ReadInt32(); int length = r.ReadInt32(); if (page < 0 || page >= clientState.PageCount || length != clientState.Page(page).Length) return; byte[] bits = r.ReadBytes(length); if (bits.Length != length) return; byte[] existing; if (incomingPages.TryGetValue(page, out existing)) for (int i = 0; i < length; i++) bits[i] |= existing[i]; incomingPages[page] = bits; }
-                else if (type == 4) { MapPin pin = Wire.ReadPin(r); if (incomingPins.Count >= 10000 && !incomingPins.ContainsKey(pin.Id)) return; incomingPins[pin.Id] = pin; }
+                else if (type == Wire.Ready) readyReceived = true;
+                else if (type == Wire.Exploration) { int page = r.ReadInt32(); int length = r.ReadInt32(); if (page < 0 || page >= clientState.PageCount || length != clientState.Page(page).Length) return; byte[] bits = r.ReadBytes(length); if (bits.Length != length) return; byte[] existing; if (incomingPages.TryGetValue(page, out existing)) for (int i = 0; i < length; i++) bits[i] |= existing[i]; incomingPages[page] = bits; }
+                else if (type == Wire.Pin) { MapPin pin = Wire.ReadPin(r); if (incomingPins.Count >= MapState.MaxPins && !incomingPins.ContainsKey(pin.Id)) return; incomingPins[pin.Id] = pin; }
             }
         }
         static MapPin ReadLocal(string id, Minimap.PinData p, long revision)
@@ -279,7 +279,7 @@ namespace SyncedWebMap
                 string generated = ImportId(p);
                 string id = initialPins ? Guid.NewGuid().ToString("N") : pinIds.Find(generated);
                 if (bindings.ContainsKey(id)) { loadedMap.RemovePin(p); continue; }
-                if (bindings.Count >= 10000) break;
+                if (bindings.Count >= MapState.MaxPins) break;
                 p.m_ownerID = 0L; MapPin pin = ReadLocal(id, p, 0L); pinIds.Remember(generated, id); bindings[id] = new Binding { Local = p, Last = pin };
             }
             initialPins = true;
@@ -329,7 +329,7 @@ namespace SyncedWebMap
         static void Guard(System.Action action) { if (instance == null) return; try { action(); } catch (Exception ex) { instance.Logger.LogError("Map operation failed: " + ex.GetType().Name + " " + ex.Message); } }
         void CaptureChat(long sender, int type, string text)
         {
-            if (serverState == null || web == null || ((type != 2 && type != 1) || string.IsNullOrWhiteSpace(text))) return;
+            if (serverState == null || web == null || ((type != (int)Talker.Type.Shout && type != (int)Talker.Type.Normal) || string.IsNullOrWhiteSpace(text))) return;
             Peer peer = peers.Values.FirstOrDefault(p => p.Net.IsReady() && p.Net.m_uid == sender); if (peer == null) return;
             float now = Time.realtimeSinceStartup; if (now < peer.NextChat) return; peer.NextChat = now + 0.5f;
             if (chat.Count >= 100) chat.RemoveAt(0);
@@ -348,7 +348,7 @@ namespace SyncedWebMap
                     Chat.GetChatMessageData(text, privilege, out user, out message);
                     ZRoutedRpc.instance.InvokeRoutedRPC(target, "ChatMessage", Player.m_localPlayer.GetHeadPoint(), (int)type, user, message);
                     if (reported) return; reported = true;
-                    Guard(() => Send(rpc, Wire.Message(8, w => { w.Write((int)type); w.Write(message.Length > 512 ? message.Substring(0, 512) : message); })));
+                    Guard(() => Send(rpc, Wire.Message(Wire.ChatMessage, w => { w.Write((int)type); w.Write(message.Length > 512 ? message.Substring(0, 512) : message); })));
                 }));
                 return false;
             }
@@ -401,7 +401,7 @@ namespace SyncedWebMap
             static void Postfix(Vector3 __0)
             {
                 Vector3 position = __0;
-                Guard(() => { if (instance.welcomed && instance.connection != null) Send(instance.connection, Wire.Message(6, w => { w.Write(position.x); w.Write(position.z); })); });
+                Guard(() => { if (instance.welcomed && instance.connection != null) Send(instance.connection, Wire.Message(Wire.Ping, w => { w.Write(position.x); w.Write(position.z); })); });
             }
         }
         [HarmonyPatch(typeof(Minimap), "AddSharedMapData")] static class TableRead

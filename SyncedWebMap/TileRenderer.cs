@@ -38,8 +38,8 @@ namespace SyncedWebMap
     /// <summary>Marks every tile in the map rows covered by a changed exploration page as dirty.</summary>
     public void DirtyPage(int page)
     {
-      int first = page * 1024 * 8 / map.Size;
-      int last  = Math.Min(map.Size - 1, (page * 1024 * 8 + 8192 - 1) / map.Size);
+      int first = page * MapState.PageBytes * 8 / map.Size;
+      int last  = Math.Min(map.Size - 1, (page * MapState.PageBytes * 8 + MapState.PageBytes * 8 - 1) / map.Size);
       for (int b = first / TileSize; b <= last / TileSize; b++)
       for (int a = 0; a < across; a++) dirty.Add(b * across + a);
     }
