@@ -30,7 +30,7 @@ namespace SyncedWebMap {
     int id;if(!ids.TryGetValue(value,out id)){id=labels.Count;ids.Add(value,id);labels.Add(value);}
     if(runs.Length>0)runs.Append(',');runs.Append('[').Append(i).Append(',').Append(end-i).Append(',').Append(id).Append(']');i=end;
    }
-   return System.Text.Encoding.UTF8.GetBytes("{\"labels\":["+string.Join(",",labels.ToArray())+"],\"runs\":["+runs+"]}");
+   return Encoding.UTF8.GetBytes("{\"labels\":["+string.Join(",",labels.ToArray())+"],\"runs\":["+runs+"]}");
   }
  }
 }

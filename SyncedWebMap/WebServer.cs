@@ -69,13 +69,13 @@ namespace SyncedWebMap
         {
             StringBuilder b = new StringBuilder("{\"session\":").Append(Wire.Json(session))
                 .Append(",\"world\":").Append(Wire.Json(world.ToString()))
-                .Append(",\"size\":").Append(map.Size).Append(",\"pixelSize\":").Append(Number(map.PixelSize)).Append(",\"updatesPerSecond\":").Append(updatesPerSecond).Append(",\"tileSize\":128,\"alterations\":true,\"pins\":[");
-            bool first = false;
+                .Append(",\"size\":").Append(map.Size).Append(",\"pixelSize\":").Append(Number(map.PixelSize)).Append(",\"updatesPerSecond\":").Append(updatesPerSecond).Append(",\"tileSize\":").Append(TileRenderer.TileSize).Append(",\"alterations\":true,\"pins\":[");
+            bool comma = false;
             foreach (MapPin pin in map.Pins.Values)
             {
                 if (pin.Deleted) continue;
-                if (first) b.Append(',');
-                first = true;
+                if (comma) b.Append(',');
+                comma = true;
                 b.Append("{\"id\":").Append(Wire.Json(pin.Id)).Append(",\"name\":").Append(Wire.Json(Localization.instance.Localize(pin.Name))).Append(",\"type\":").Append(pin.Type)
                     .Append(",\"x\":").Append(Number(pin.X)).Append(",\"z\":").Append(Number(pin.Z)).Append(",\"checked\":").Append(pin.Checked ? "true" : "false").Append('}');
             }
@@ -85,7 +85,7 @@ namespace SyncedWebMap
             else
                 b.Append("null");
             b.Append(",\"locations\":[");
-            first = false;
+            comma = false;
             if (ZoneSystem.instance != null)
             {
                 Dictionary<Vector3, string> locations = new Dictionary<Vector3, string>();
@@ -97,15 +97,15 @@ namespace SyncedWebMap
                         if (!MapState.Finite(icon.Key.x) || !MapState.Finite(icon.Key.z)) continue;
                         int tx = (int)Math.Floor(icon.Key.x / map.PixelSize + map.Size / 2), ty = (int)Math.Floor(icon.Key.z / map.PixelSize + map.Size / 2);
                         if (tx < 0 || ty < 0 || tx >= map.Size || ty >= map.Size || !map.IsExplored(tx, ty)) continue;
-                        if (first) b.Append(',');
-                        first = true;
+                        if (comma) b.Append(',');
+                        comma = true;
                         b.Append("{\"id\":").Append(Wire.Json(icon.Value + ":" + Number(icon.Key.x) + ":" + Number(icon.Key.z))).Append(",\"type\":").Append(Wire.Json(icon.Value))
                             .Append(",\"x\":").Append(Number(icon.Key.x)).Append(",\"z\":").Append(Number(icon.Key.z)).Append('}');
                     }
                 }
             }
             b.Append("],\"players\":[");
-            first = false;
+            comma = false;
             foreach (ZNetPeer peer in peers)
             {
                 if (!peer.m_publicRefPos || !peer.IsReady()) continue;
@@ -113,8 +113,8 @@ namespace SyncedWebMap
                 if (z == null) continue;
                 Vector3 p = z.GetPosition();
                 if (!MapState.Finite(p.x) || !MapState.Finite(p.z)) continue;
-                if (first) b.Append(',');
-                first = true;
+                if (comma) b.Append(',');
+                comma = true;
                 string ping = ConnectionPing.Read(peer.m_socket);
                 WebPlayerStats stats = getStats(peer);
                 bool fresh = stats != null && Time.realtimeSinceStartup - stats.Received <= 5f && stats.Character.Equals(peer.m_characterID);
@@ -135,30 +135,30 @@ namespace SyncedWebMap
                 b.Append('}');
             }
             b.Append("],\"pings\":[");
-            first = false;
+            comma = false;
             foreach (WebPing ping in pings)
             {
-                if (first) b.Append(',');
-                first = true;
+                if (comma) b.Append(',');
+                comma = true;
                 b.Append("{\"id\":").Append(Wire.Json(ping.Id)).Append(",\"name\":").Append(Wire.Json(ping.Name))
                     .Append(",\"x\":").Append(Number(ping.X)).Append(",\"z\":").Append(Number(ping.Z)).Append('}');
             }
             b.Append("],\"chat\":[");
-            first = false;
+            comma = false;
             foreach (WebChat line in chat)
             {
-                if (first) b.Append(',');
-                first = true;
+                if (comma) b.Append(',');
+                comma = true;
                 b.Append("{\"id\":").Append(Wire.Json(line.Id)).Append(",\"name\":").Append(Wire.Json(line.Name)).Append(",\"time\":").Append(Wire.Json(line.Time)).Append(",\"text\":").Append(Wire.Json(line.Text)).Append('}');
             }
             b.Append("],\"tiles\":{");
-            first = false;
+            comma = false;
             lock (gate)
             {
                 foreach (KeyValuePair<string, long> kv in revisions)
                 {
-                    if (first) b.Append(',');
-                    first = true;
+                    if (comma) b.Append(',');
+                    comma = true;
                     b.Append(Wire.Json(kv.Key)).Append(':').Append(kv.Value);
                 }
                 state = Encoding.UTF8.GetBytes(b.Append("}}").ToString());
