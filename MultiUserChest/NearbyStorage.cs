@@ -374,15 +374,15 @@ namespace MultiUserChest
         /// </summary>
         internal static void SortInventory(Inventory inventory)
         {
-            List<ItemDrop.ItemData> item = inventory.GetAllItems()
+            List<ItemDrop.ItemData> items = inventory.GetAllItems()
                 .OrderBy(i => i.m_shared.m_itemType)
                 .ThenBy(i => i.m_shared.m_name, StringComparer.Ordinal)
                 .ThenByDescending(i => i.m_quality)
                 .ThenBy(i => i.m_variant)
                 .ThenByDescending(i => i.m_stack)
                 .ToList();
-            if (item.Count > inventory.GetWidth() * inventory.GetHeight()) return;
-            for (int i = 0; i < item.Count; i++) item[i].m_gridPos = new Vector2i(i % inventory.GetWidth(), i / inventory.GetWidth());
+            if (items.Count > inventory.GetWidth() * inventory.GetHeight()) return;
+            for (int i = 0; i < items.Count; i++) items[i].m_gridPos = new Vector2i(i % inventory.GetWidth(), i / inventory.GetWidth());
             inventory.Changed(false, false);
         }
         internal static void SortOpen()
