@@ -38,11 +38,10 @@ namespace AltStonePortal
                 var stationPrefab = scene.GetPrefab(StationPrefab);
                 var station = stationPrefab == null ? null : stationPrefab.GetComponent<CraftingStation>();
                 if (station == null) throw new InvalidOperationException("Unknown crafting station: " + StationPrefab);
-                var values = new[]
+                requirements = new[]
                 {
                     Resource(scene, "Stone", 30), Resource(scene, "GreydwarfEye", 10), Resource(scene, "Wishbone", 1)
                 };
-                requirements = values;
                 craftingStation = station;
                 Apply(piece);
                 Logger.LogInfo("Applied portal_stone recipe: Stone:30,GreydwarfEye:10,Wishbone:1; station: " + StationPrefab);
@@ -142,10 +141,10 @@ namespace AltStonePortal
     internal sealed class EffectDiagnostics
     {
         private readonly System.Text.StringBuilder report = new System.Text.StringBuilder();
-        private readonly System.Collections.Generic.HashSet<int> visited = new System.Collections.Generic.HashSet<int>();
+        private readonly HashSet<int> visited = new HashSet<int>();
 
-        private static string F(float value) { return value.ToString("R", System.Globalization.CultureInfo.InvariantCulture); }
-        private static string C(Color c) { return F(c.r) + ", " + F(c.g) + ", " + F(c.b) + ", " + F(c.a); }
+        private static string Number(float value) { return value.ToString("R", System.Globalization.CultureInfo.InvariantCulture); }
+        private static string Rgba(Color c) { return Number(c.r) + ", " + Number(c.g) + ", " + Number(c.b) + ", " + Number(c.a); }
         private void Line(string text) { report.AppendLine(text); }
         private void Check(string label, Action action) { try { action(); } catch (Exception error) { Line("ERROR " + label + ": " + error); } }
 
@@ -184,11 +183,11 @@ namespace AltStonePortal
             Check(field.Name, () =>
             {
                 object value = field.GetValue(target);
-                if (value is Color) Line(field.Name + " RGBA " + C((Color)value));
-                else if (value is float) Line(field.Name + " " + F((float)value));
-                else if (value is Renderer) Line(field.Name + " -> " + PathOf(((Renderer)value).transform));
-                else if (value is Component) Line(field.Name + " -> " + PathOf(((Component)value).transform));
-                else if (value is EffectList) { var list = (EffectList)value; Line("EffectList " + field.Name); if (list.m_effectPrefabs != null) foreach (var effect in list.m_effectPrefabs) if (effect != null) Object(effect.m_prefab, field.Name + " enabled=" + effect.m_enabled); }
+                if (value is Color color) Line(field.Name + " RGBA " + Rgba(color));
+                else if (value is float number) Line(field.Name + " " + Number(number));
+                else if (value is Renderer renderer) Line(field.Name + " -> " + PathOf(renderer.transform));
+                else if (value is Component component) Line(field.Name + " -> " + PathOf(component.transform));
+                else if (value is EffectList list) { Line("EffectList " + field.Name); if (list.m_effectPrefabs != null) foreach (var effect in list.m_effectPrefabs) if (effect != null) Object(effect.m_prefab, field.Name + " enabled=" + effect.m_enabled); }
             });
         }
 
@@ -213,7 +212,7 @@ namespace AltStonePortal
                     var renderer = component as Renderer;
                     if (renderer != null) Check("materials", () => { var materials = renderer.sharedMaterials; for (int slot = 0; slot < materials.Length; slot++) Material(materials[slot], slot); Line("  renderer property block present=" + renderer.HasPropertyBlock()); });
                     var light = component as Light;
-                    if (light != null) Line("  light RGBA=" + C(light.color) + " intensity=" + F(light.intensity) + " range=" + F(light.range));
+                    if (light != null) Line("  light RGBA=" + Rgba(light.color) + " intensity=" + Number(light.intensity) + " range=" + Number(light.range));
                     var ps = component as ParticleSystem;
                     if (ps != null) Check("particles", () => Particles(ps));
                     if (component is TeleportWorld) Fields(component, "portal state");
@@ -234,9 +233,9 @@ namespace AltStonePortal
                 var type = shader.GetPropertyType(i);
                 Check(name, () =>
                 {
-                    if (type == UnityEngine.Rendering.ShaderPropertyType.Color) Line("    " + name + " RGBA=" + C(material.GetColor(name)));
-                    else if (type == UnityEngine.Rendering.ShaderPropertyType.Vector) { var v = material.GetVector(name); Line("    " + name + " vector=" + F(v.x) + "," + F(v.y) + "," + F(v.z) + "," + F(v.w)); }
-                    else if (type == UnityEngine.Rendering.ShaderPropertyType.Float || type == UnityEngine.Rendering.ShaderPropertyType.Range) Line("    " + name + "=" + F(material.GetFloat(name)));
+                    if (type == UnityEngine.Rendering.ShaderPropertyType.Color) Line("    " + name + " RGBA=" + Rgba(material.GetColor(name)));
+                    else if (type == UnityEngine.Rendering.ShaderPropertyType.Vector) { var v = material.GetVector(name); Line("    " + name + " vector=" + Number(v.x) + "," + Number(v.y) + "," + Number(v.z) + "," + Number(v.w)); }
+                    else if (type == UnityEngine.Rendering.ShaderPropertyType.Float || type == UnityEngine.Rendering.ShaderPropertyType.Range) Line("    " + name + "=" + Number(material.GetFloat(name)));
                     else if (type == UnityEngine.Rendering.ShaderPropertyType.Texture) { var texture = material.GetTexture(name); Line("    " + name + " texture=" + (texture == null ? "null" : texture.name + " " + texture.width + "x" + texture.height)); }
                 });
             }
@@ -247,8 +246,8 @@ namespace AltStonePortal
             Line("  " + label + " mode=" + value.mode);
             switch (value.mode)
             {
-                case ParticleSystemGradientMode.Color: Line("    RGBA=" + C(value.color)); break;
-                case ParticleSystemGradientMode.TwoColors: Line("    min RGBA=" + C(value.colorMin) + " max RGBA=" + C(value.colorMax)); break;
+                case ParticleSystemGradientMode.Color: Line("    RGBA=" + Rgba(value.color)); break;
+                case ParticleSystemGradientMode.TwoColors: Line("    min RGBA=" + Rgba(value.colorMin) + " max RGBA=" + Rgba(value.colorMax)); break;
                 case ParticleSystemGradientMode.TwoGradients: GradientKeys(label + " min", value.gradientMin); GradientKeys(label + " max", value.gradientMax); break;
                 case ParticleSystemGradientMode.Gradient: case ParticleSystemGradientMode.RandomColor: GradientKeys(label + " gradient", value.gradient); break;
             }
@@ -288,7 +287,7 @@ namespace AltStonePortal
                     Line("  activeColorSpace=" + QualitySettings.activeColorSpace + "; export=8-bit GPU sampled RGBA, not original compressed bytes/HDR");
                     Line("  RGBA copy: " + basePath + "-linear.png");
                     Line("  opaque display preview: " + basePath + "-preview.png");
-                    if (nonblack > 0) Line("  mean sampled RGB for " + nonblack + " nonblack pixels: " + F(sr / nonblack) + "," + F(sg / nonblack) + "," + F(sb / nonblack));
+                    if (nonblack > 0) Line("  mean sampled RGB for " + nonblack + " nonblack pixels: " + Number(sr / nonblack) + "," + Number(sg / nonblack) + "," + Number(sb / nonblack));
                 }
                 finally { RenderTexture.active = previous; GL.sRGBWrite = oldSrgb; if (raw != null) UnityEngine.Object.Destroy(raw); if (target != null) RenderTexture.ReleaseTemporary(target); }
             }
@@ -299,8 +298,8 @@ namespace AltStonePortal
         {
             if (gradient == null) return;
             Line("  " + label + " interpolation=" + gradient.mode);
-            foreach (var key in gradient.colorKeys) Line("    color t=" + F(key.time) + " RGBA=" + C(key.color));
-            foreach (var key in gradient.alphaKeys) Line("    alpha t=" + F(key.time) + " a=" + F(key.alpha));
+            foreach (var key in gradient.colorKeys) Line("    color t=" + Number(key.time) + " RGBA=" + Rgba(key.color));
+            foreach (var key in gradient.alphaKeys) Line("    alpha t=" + Number(key.time) + " a=" + Number(key.alpha));
         }
 
         private void Particles(ParticleSystem ps)
