@@ -28,7 +28,7 @@ namespace SyncedWebMap
         MapState serverState, clientState; long serverWorld; string statePath;
         int serverUpdatesPerSecond = 4;
         bool serverFailed, savingDirty, pinSaveDirty, welcomed, initialPins, readyReceived;
-        float serverRadius, nextPins, nextSave, nextWeb, nextHello, nextUpload, nextStats;
+        float serverBoatRadius, nextPins, nextSave, nextWeb, nextHello, nextUpload, nextStats;
         int scanPage;
         ZRpc connection;
         Minimap loadedMap;
@@ -77,7 +77,7 @@ namespace SyncedWebMap
             statePath = Path.Combine(Paths.ConfigPath, "SyncedWebMap", serverWorld.ToString(), "map.bin");
             MapState state = File.Exists(statePath) ? MapState.Load(statePath, serverWorld) : new MapState(size, pixel);
             if (state.Size != size || state.PixelSize != pixel) throw new InvalidDataException("Saved map dimensions differ from this game; preserve the save and migrate it before starting");
-            serverState = state; serverUpdatesPerSecond = mapUpdatesPerSecond.Value == 0 ? 4 : mapUpdatesPerSecond.Value; serverRadius = boatRadius.Value; serverPlayerRadius = playerRadius.Value; serverFailed = false;
+            serverState = state; serverUpdatesPerSecond = mapUpdatesPerSecond.Value == 0 ? 4 : mapUpdatesPerSecond.Value; serverBoatRadius = boatRadius.Value; serverPlayerRadius = playerRadius.Value; serverFailed = false;
             if (webEnabled.Value) try { web = new WebServer(webPrefix.Value, Path.GetDirectoryName(typeof(Plugin).Assembly.Location)); steamProfiles = new SteamProfiles(steamApiKey.Value); renderer = new TileRenderer(state, web); StartCoroutine(renderer.Run()); Logger.LogInfo("Map web listener initialized."); }
                 catch (Exception ex) { if (web != null) web.Dispose(); web = null; Logger.LogError("Web listener unavailable: " + ex.GetType().Name + ". Map synchronization remains enabled."); }
             nextSave = Time.realtimeSinceStartup + 30f; Logger.LogInfo("Shared map loaded for world " + serverWorld);
@@ -90,12 +90,12 @@ namespace SyncedWebMap
         }
         void SendExplorationSettings(ZRpc rpc)
         {
-            Send(rpc, Wire.Message(Wire.ExplorationSettings, w => { w.Write(serverRadius); w.Write(serverPlayerRadius); }));
+            Send(rpc, Wire.Message(Wire.ExplorationSettings, w => { w.Write(serverBoatRadius); w.Write(serverPlayerRadius); }));
         }
         void ServerTick(ZNet net)
         {
             if (serverUpdatesPerSecond != (mapUpdatesPerSecond.Value == 0 ? 4 : mapUpdatesPerSecond.Value)) { serverUpdatesPerSecond = mapUpdatesPerSecond.Value == 0 ? 4 : mapUpdatesPerSecond.Value; nextWeb = 0f; foreach (Peer p in peers.Values) if (p.Welcomed) Send(p.Net.m_rpc, Wire.Message(Wire.Settings, w => w.Write(serverUpdatesPerSecond))); }
-            if (serverRadius != boatRadius.Value || serverPlayerRadius != playerRadius.Value) { serverRadius = boatRadius.Value; serverPlayerRadius = playerRadius.Value; foreach (Peer p in peers.Values) if (p.Welcomed) SendExplorationSettings(p.Net.m_rpc); }
+            if (serverBoatRadius != boatRadius.Value || serverPlayerRadius != playerRadius.Value) { serverBoatRadius = boatRadius.Value; serverPlayerRadius = playerRadius.Value; foreach (Peer p in peers.Values) if (p.Welcomed) SendExplorationSettings(p.Net.m_rpc); }
             if (pinSaveDirty) { Save(); pinSaveDirty = false; }
             foreach (ZNetPeer netPeer in net.GetPeers())
             {
@@ -137,7 +137,7 @@ namespace SyncedWebMap
                     if (protocol != 1 || size != serverState.Size || pixel != serverState.PixelSize) { Logger.LogWarning("Map protocol/dimensions mismatch for a client."); return; }
                     if (peer.Welcomed) return;
                     peer.Welcomed = true;
-                    Send(rpc, Wire.Message(Wire.Welcome, w => { w.Write(serverWorld); w.Write(serverState.Size); w.Write(serverState.PixelSize); w.Write(serverRadius); }));
+                    Send(rpc, Wire.Message(Wire.Welcome, w => { w.Write(serverWorld); w.Write(serverState.Size); w.Write(serverState.PixelSize); w.Write(serverBoatRadius); }));
                     Send(rpc, Wire.Message(Wire.Settings, w => w.Write(serverUpdatesPerSecond)));
                     SendExplorationSettings(rpc);
                     for (int i = 0; i < serverState.PageCount; i++) peer.Pages.Add(i);
@@ -232,7 +232,7 @@ namespace SyncedWebMap
                     long world = r.ReadInt64(); int size = r.ReadInt32(); float pixel = r.ReadSingle(); float radius = r.ReadSingle();
                     if (world != ZNet.instance.GetWorldUID() || size != (int)SizeField.GetValue(loadedMap) || pixel != (float)PixelField.GetValue(loadedMap) || !MapState.Finite(radius) || radius < 100f || radius > 1000f) return;
                     pinIds = new ClientPinIds(Path.Combine(Paths.ConfigPath, "SyncedWebMap", "client", world.ToString(), Player.m_localPlayer.GetPlayerID().ToString(), "pins.bin"));
-                    clientState = new MapState(size, pixel); serverRadius = radius; serverPlayerRadius = 0f; welcomed = true;
+                    clientState = new MapState(size, pixel); serverBoatRadius = radius; serverPlayerRadius = 0f; welcomed = true;
                 }
                 else if (!welcomed) return;
                 else if (type == Wire.Settings)
@@ -245,7 +245,7 @@ namespace SyncedWebMap
                 {
                     float boat = r.ReadSingle(), player = r.ReadSingle();
                     if (!MapState.Finite(boat) || boat < 100f || boat > 1000f || !MapState.Finite(player) || player < 0f || player > 1000f || r.BaseStream.Position != r.BaseStream.Length) return;
-                    serverRadius = boat; serverPlayerRadius = player;
+                    serverBoatRadius = boat; serverPlayerRadius = player;
                 }
                 else if (type == Wire.Ready) readyReceived = true;
                 else if (type == Wire.Exploration) { int page = r.ReadInt32(); int length = r.ReadInt32(); if (page < 0 || page >= clientState.PageCount || length != clientState.Page(page).Length) return; byte[] bits = r.ReadBytes(length); if (bits.Length != length) return; byte[] existing; if (incomingPages.TryGetValue(page, out existing)) for (int i = 0; i < length; i++) bits[i] |= existing[i]; incomingPages[page] = bits; }
@@ -377,7 +377,7 @@ namespace SyncedWebMap
             {
                 __state = ___m_exploreRadius;
                 if (instance == null || !instance.welcomed) return;
-                if (Ship.GetLocalShip() != null) { ___m_exploreRadius = Mathf.Max(___m_exploreRadius, instance.serverRadius); return; }
+                if (Ship.GetLocalShip() != null) { ___m_exploreRadius = Mathf.Max(___m_exploreRadius, instance.serverBoatRadius); return; }
                 if (instance.serverPlayerRadius > 0f) ___m_exploreRadius = instance.serverPlayerRadius;
             }
             static Exception Finalizer(ref float ___m_exploreRadius, float __state, Exception __exception) { ___m_exploreRadius = __state; return __exception; }
