@@ -39,7 +39,7 @@ namespace SyncedWebMap
     public void DirtyPage(int page)
     {
       int first = page * MapState.PageBytes * 8 / map.Size;
-      int last  = Math.Min(map.Size - 1, (page * MapState.PageBytes * 8 + MapState.PageBytes * 8 - 1) / map.Size);
+      int last  = Math.Min(map.Size - 1, ((page + 1) * MapState.PageBytes * 8 - 1) / map.Size);
       for (int b = first / TileSize; b <= last / TileSize; b++)
       for (int a = 0; a < across; a++) dirty.Add(b * across + a);
     }
